@@ -300,8 +300,8 @@ public static class LogPipeFunctions
         if (!oldEntries.IsEmpty)
         {
             var options = newPipe.Options; 
-            // This only clears FlushSpamInterval, so whether replayed entries pass the FilterSpam
-            // handler again depends on IsSpam, which reads History and Spam, not this option.
+            // With FlushSpamInterval cleared IsSpam lets every entry through, so the replayed
+            // entries are written with their batch size instead of being held again.
             newPipe = newPipe.DisableSpamFiltering();
             foreach (var oldEntry in oldEntries)
             {
@@ -384,7 +384,7 @@ public static class LogPipeFunctions
     /// </summary>
     public static bool IsSpam(this LogEntry entry, LogPipe pipe)
     {
-        if (pipe.History.IsEmpty)
+        if (pipe.History.IsEmpty || pipe.Options.FlushSpamInterval == TimeSpan.Zero)
         {
             return false;
         }
@@ -495,7 +495,7 @@ public static class LogPipeFunctions
             return entry;
         }
 
-        return new LogEntry($"[{entry.ExecutionTime.GetExecutionTimeString()}] {entry.Title}", entry.Properties.RemoveSystemProperty(SystemLogEntryProperty.ExecutionTime));
+        return entry with { Title = $"[{entry.ExecutionTime.GetExecutionTimeString()}] {entry.Title}", Properties = entry.Properties.RemoveSystemProperty(SystemLogEntryProperty.ExecutionTime) };
     }
 
     public static LogEntry FormatBatchSize(this LogEntry entry)
@@ -508,7 +508,7 @@ public static class LogPipeFunctions
 
         // Additional executions: +
 
-        return new LogEntry($"[+{entry.BatchSize}] {entry.Title}", entry.Properties.RemoveSystemProperty(SystemLogEntryProperty.BatchSize));
+        return entry with { Title = $"[+{entry.BatchSize}] {entry.Title}", Properties = entry.Properties.RemoveSystemProperty(SystemLogEntryProperty.BatchSize) };
     }
     
     public static string GetExecutionTimeString(this TimeSpan span)

@@ -33,7 +33,7 @@ namespace CSharpLogger
 
       // The existing value is saved so that Dispose can put it back, which lets properties with
       // the same name nest.
-      if (Logger.Pipe.TryGetPropertyValue(name, out var previousValue))
+      if (Logger.Pipe.TryGetThreadPropertyValue<object>(name, out var previousValue))
       {
         this.PreviousValue = previousValue;
       }

@@ -23,6 +23,7 @@ internal static class Strings
             // Only a closing quote confirms the quoted part; without one the loop stops.
             if (!parser.SkipOne().TryReadUntil("\"", out var _))
             {
+                builder.Append(beforeFirstQuote).Append('"');
                 break;
             }
 
