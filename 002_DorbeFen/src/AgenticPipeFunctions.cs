@@ -116,7 +116,7 @@ namespace DorbeFen
         {
             try
             {
-                string json = await server.ReadWithLengthPrefixAsync(CancellationToken.None).ConfigureAwait(false);
+                string json = (await server.ReadWithLengthPrefixAsync(CancellationToken.None).ConfigureAwait(false)).ToUtf8String();
                 IToolCallRequest toolCallRequest = json.DeserializeJson<PipeToolCallRequest>()!.ToolCallRequest
                     .ResolveFilePath(solutionDirectory);
                 LoggerFunctions.Log($"{toolCallRequest.GetType().Name} received:\n{toolCallRequest}");
@@ -208,7 +208,7 @@ namespace DorbeFen
             using LogTaskPerformance logTask = new LogTaskPerformance("AgenticPipe.ReadFile");
             string file = request.FullPath;
             return (VisualStudio.TryGetOpenedTextBuffer(file, out ITextBuffer? buffer)
-                ? buffer!.CurrentText.GetLines()
+                ? buffer!.CurrentText.SplitLinesKeepingLineBreaks().Select(Strings.TrimOneTrailingNewLine)
                 : Files.ReadAllLines(file))
                 .Skip(request.OffsetIndex).Take(request.Limit ?? int.MaxValue);
         }
@@ -243,10 +243,10 @@ namespace DorbeFen
             {
                 string text = request.GetChangedText(buffer!.CurrentText);
                 ReviewDiff.SetInstance(ReviewDiffFunctions.TrackFile(ReviewDiff.Instance, buffer, solutionDirectory));
-                ReviewDiff review = ReviewDiffFunctions.ApplyWithTrackingDiffs(ReviewDiff.Instance, buffer, text,
+                ReviewDiff bufferReview = ReviewDiffFunctions.ApplyWithTrackingDiffs(ReviewDiff.Instance, buffer, text,
                     VisualStudio.GetTextDifferencingService());
-                ReviewDiff.SetInstance(review);
-                int changeCount = review.TrackingDiffsByBuffer[buffer!].Count();
+                ReviewDiff.SetInstance(bufferReview);
+                int changeCount = bufferReview.TrackingDiffsByBuffer[buffer!].Count();
                 using (new LogTaskPerformance("AgenticPipe.SaveOpenedDocument"))
                     VisualStudio.SaveOpenedDocument(file);
                 if (ReviewDiffFunctions.GetOpenedViewCount(buffer) == 0)

@@ -133,7 +133,7 @@ if ($ReopenFile -and (Test-Path -LiteralPath $ReopenFile)) {
                     if (error.Message != AutoUpdate.LastCheckError)
                     {
                         AutoUpdate.LastCheckError = error.Message;
-                        LogError("Failed to check for a CalsaLia update.", error);
+                        LoggerFunctions.LogError("Failed to check for a CalsaLia update.", error);
                     }
                     if (AutoUpdate.IsManualCheckRequested)
                     {
@@ -215,7 +215,7 @@ if ($ReopenFile -and (Test-Path -LiteralPath $ReopenFile)) {
         {
             ThreadHelper.ThrowIfNotOnUIThread(nameof(OfferUpdate));
             AutoUpdate.OfferedVersion = release.Version;
-            Log($"Offering a CalsaLia update. installed={installedVersion}, release={release.Tag}");
+            LoggerFunctions.Log($"Offering a CalsaLia update. installed={installedVersion}, release={release.Tag}");
             AutoUpdate.ShowBar(
                 $"CalsaLia {release.Tag} is available, you have v{installedVersion}.",
                 new InfoBarAction("Update", _ => release.DownloadAndOfferInstall()),
@@ -238,7 +238,7 @@ if ($ReopenFile -and (Test-Path -LiteralPath $ReopenFile)) {
                 catch (Exception exception)
                 {
                     await ThreadHelper.JoinableTaskFactory.SwitchToMainThreadAsync();
-                    LogError($"Failed to download CalsaLia {release.Tag}.", exception);
+                    LoggerFunctions.LogError($"Failed to download CalsaLia {release.Tag}.", exception);
                     AutoUpdate.ShowBar(
                         $"Failed to download CalsaLia {release.Tag}: {exception.Message}",
                         new InfoBarAction("Retry", _ => CheckForUpdates(CancellationToken.None)));
@@ -272,7 +272,7 @@ if ($ReopenFile -and (Test-Path -LiteralPath $ReopenFile)) {
         private static void CloseAllAndInstall(this string vsix)
         {
             ThreadHelper.ThrowIfNotOnUIThread(nameof(CloseAllAndInstall));
-            Log($"Closing all Visual Studio instances to install {vsix.Quoted()}");
+            LoggerFunctions.Log($"Closing all Visual Studio instances to install {vsix.Quoted()}");
             // Clears solution lists from any earlier round, so the script reopens only what is
             // open now.
             Files.DeleteFileIfExists(ReopenFile);
@@ -307,7 +307,7 @@ if ($ReopenFile -and (Test-Path -LiteralPath $ReopenFile)) {
                           + " -Vsix " + vsix.Quoted()
                           + " -Devenv " + devenv.Quoted()
                           + (reopenSolutions ? " -ReopenFile " + ReopenFile.Quoted() : "");
-            Log($"Starting the CalsaLia install script. arguments={arguments}");
+            LoggerFunctions.Log($"Starting the CalsaLia install script. arguments={arguments}");
             Processes.StartHiddenProcess("powershell.exe", arguments);
         }
 
@@ -341,7 +341,7 @@ if ($ReopenFile -and (Test-Path -LiteralPath $ReopenFile)) {
         private static void CloseForUpdate()
         {
             ThreadHelper.ThrowIfNotOnUIThread(nameof(CloseForUpdate));
-            Log("Closing Visual Studio to install the CalsaLia update");
+            LoggerFunctions.Log("Closing Visual Studio to install the CalsaLia update");
             var dte = (DTE)Package.GetGlobalService(typeof(DTE));
             try
             {
@@ -353,7 +353,7 @@ if ($ReopenFile -and (Test-Path -LiteralPath $ReopenFile)) {
             }
             catch (Exception exception)
             {
-                LogError("Failed to close Visual Studio for the CalsaLia update.", exception);
+                LoggerFunctions.LogError("Failed to close Visual Studio for the CalsaLia update.", exception);
             }
         }
 
@@ -371,7 +371,7 @@ if ($ReopenFile -and (Test-Path -LiteralPath $ReopenFile)) {
                 }
                 catch (IOException) when (attempt < 10)
                 {
-                    Thread.Sleep(50);
+                    System.Threading.Thread.Sleep(50);
                 }
             }
         }

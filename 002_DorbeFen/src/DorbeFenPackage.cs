@@ -20,8 +20,6 @@ using CSharpLogger;
 using Microsoft.VisualStudio.Text;
 
 using System.Collections.Immutable;
-using EnvDTE;
-
 using EnvDTE80;
 using Microsoft.VisualStudio.ComponentModelHost;
 using Microsoft.VisualStudio.Editor;
@@ -155,7 +153,7 @@ namespace DorbeFen
             _layoutMonitor = new MainWindowLayoutMonitor(MainWindow, options);
             // Each review decoration change only schedules a save, so a burst of changes can be
             // written together.
-            ReviewDiff.DecorationChanged += (_, __) => ReviewDiffAutoSave.Schedule();
+            ReviewDiff.ReviewDiffInstanceChanged += (_, __) => ReviewDiffAutoSave.Schedule();
             VisualStudio.RegisterSolutionOpenedHandler((s, e) => ReviewDiffFunctions.OpenSolutionReviewDiff());
             // Registered before the close handler for review diffs so pending changes are flushed
             // while the solution's review state still exists, assuming handlers run in

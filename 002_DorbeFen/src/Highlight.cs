@@ -1,5 +1,11 @@
 using System.ComponentModel.Composition;
 using Microsoft.VisualStudio.Threading;
+using Microsoft.CodeAnalysis;
+using Microsoft.CodeAnalysis.Classification;
+using Microsoft.CodeAnalysis.Text;
+using Microsoft.VisualStudio.Text;
+using Microsoft.VisualStudio.Text.Classification;
+using Microsoft.VisualStudio.Utilities;
 
 namespace DorbeFen;
 

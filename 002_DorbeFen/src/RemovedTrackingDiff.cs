@@ -15,7 +15,7 @@ public record RemovedTrackingDiff(ITrackingPoint RemovePoint, string RemovedText
     /// <summary>
     /// Computed on each read from the point's current buffer.
     /// </summary>
-    public string File => VisualStudio.FilePath(RemovePoint.TextBuffer);
+    public string File => RemovePoint.TextBuffer.FilePath;
 
     public void Deconstruct(out ITrackingPoint RemovePoint, out string RemovedText)
     {

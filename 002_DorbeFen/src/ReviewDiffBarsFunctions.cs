@@ -145,7 +145,7 @@ namespace DorbeFen
     }
 
     static Border IconButton(Geometry icon, string command, Action execute = null) =>
-      CreateButton(new Path
+      CreateButton(new System.Windows.Shapes.Path
       {
         Data = icon,
         Width = 10,

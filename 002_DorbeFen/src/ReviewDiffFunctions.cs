@@ -405,7 +405,9 @@ public static class ReviewDiffFunctions {
             },
             isAboveLine,
             text.GetLineCount() * view.LineHeight,
-            HorizontalPositioningMode.RelativeToTextLeft
+            HorizontalPositioningMode.TextRelative,
+            0,
+            null
         );
 
     public static IEnumerable<Run> ToRuns(this string text, IEnumerable<ClassifiedSpan> classifications, Func<string, Brush?> getForeground) {
@@ -434,7 +436,7 @@ public static class ReviewDiffFunctions {
         var sourceText = await document.GetTextAsync();
         // The removed text is put back into a copy of the document, so Roslyn classifies it in its
         // real context.
-        var documentWithRemovedText = document.WithText(sourceText.WithChanges(new TextChange(new TextSpan(replacedSpan.Start, replacedSpan.Length), removedText)));
+        var documentWithRemovedText = document.WithText(sourceText.WithChanges(new Microsoft.CodeAnalysis.Text.TextChange(new TextSpan(replacedSpan.Start, replacedSpan.Length), removedText)));
         var removedTextSpan = new TextSpan(replacedSpan.Start, removedText.Length);
 
         return (await Classifier.GetClassifiedSpansAsync(documentWithRemovedText, removedTextSpan))

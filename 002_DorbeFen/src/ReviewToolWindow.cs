@@ -80,13 +80,13 @@ public sealed class ReviewToolWindow : ToolWindowPane
     {
         ThreadHelper.ThrowIfNotOnUIThread();
 
-        // A running monitor refreshes itself; otherwise the session is loaded once without hunks
-        // and monitoring is started if possible.
+        // A running monitor refreshes itself; otherwise the session is loaded once and monitoring
+        // is started if possible.
         if (_monitor is { } monitor)
             monitor.RefreshNow();
         else
         {
-            ReviewSessionFunctions.RefreshFromReview(ViewModel.Session, loadHunks: false);
+            ReviewSessionFunctions.RefreshFromReview(ViewModel.Session);
             StartMonitoring();
         }
     }

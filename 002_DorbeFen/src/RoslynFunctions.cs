@@ -267,6 +267,102 @@ namespace DorbeFen
             return point.Snapshot.ContentType.TypeName;
         }
 
+        /// <summary>
+        /// The C# tree of the snapshot's document, or the C# generated for a Razor file.
+        /// </summary>
+        public static bool TryGetSyntaxTree(this ITextSnapshot snapshot, out SyntaxTree syntaxTree)
+        {
+            string file = snapshot.GetFilePath();
+            if (file != null && file.IsRazorFile())
+                return file.TryGetRazorSyntaxTree(VisualStudio.GetWorkspace(), out syntaxTree);
+
+            Document document = snapshot.GetOpenDocumentInCurrentContextWithChanges();
+            syntaxTree = document == null ? null : ThreadHelper.JoinableTaskFactory.Run(() => document.GetSyntaxTreeAsync());
+            return syntaxTree != null;
+        }
+
+        public static bool TryGetSyntaxTree(this Microsoft.VisualStudio.Text.Editor.ITextView textView, out SyntaxTree syntaxTree)
+        {
+            return textView.TextSnapshot.TryGetSyntaxTree(out syntaxTree);
+        }
+
+        public static SyntaxTree GetSyntaxTree(this ITextSnapshot snapshot)
+        {
+            if (!snapshot.TryGetSyntaxTree(out var result))
+                throw new InvalidOperationException($"Failed to get syntax tree for the file {snapshot.GetFilePath().Quoted()}");
+
+            return result;
+        }
+
+        /// <summary>
+        /// A Razor file's position is mapped into its generated C# through the tree's line mappings.
+        /// A position outside the mapped C# gives the end of the generated text, where no node is.
+        /// </summary>
+        public static int GetAbsolutePositionInSyntaxTree(this SnapshotPoint point)
+        {
+            string file = point.Snapshot.GetFilePath();
+            if (file == null || !file.IsRazorFile())
+                return point.Position;
+
+            SyntaxTree syntaxTree = point.Snapshot.GetSyntaxTree();
+            ITextSnapshotLine line = point.GetContainingLine();
+            var position = new LinePosition(line.LineNumber, point.Position - line.Start);
+            foreach (LineMapping mapping in syntaxTree.GetLineMappings())
+            {
+                LinePosition mappedStart = mapping.MappedSpan.StartLinePosition;
+                if (mapping.IsHidden || !mapping.MappedSpan.Span.Contains(position))
+                    continue;
+
+                // The first mapped line starts at the directive's character offset; the lines
+                // after it are copied as they are.
+                int lineOffset = position.Line - mappedStart.Line;
+                int character = lineOffset == 0
+                    ? (mapping.CharacterOffset ?? mapping.Span.Start.Character) + position.Character - mappedStart.Character
+                    : position.Character;
+                return new LinePosition(mapping.Span.Start.Line + lineOffset, character).GetAbsolutePosition(syntaxTree);
+            }
+
+            return syntaxTree.Length;
+        }
+
+        public static bool TryGetNodeUnderCaret(this Microsoft.VisualStudio.Text.Editor.ITextView textView, out SyntaxNode result)
+        {
+            result = null;
+            return textView.TextSnapshot.TryGetSyntaxTree(out _) && textView.GetCaretSnapshotPoint().TryGetNode(out result);
+        }
+
+        public static bool TryGetTokenUnderCaret(this Microsoft.VisualStudio.Text.Editor.ITextView textView, out SyntaxToken result)
+        {
+            return textView.GetCaretSnapshotPoint().TryGetToken(out result);
+        }
+
+        /// <summary>
+        /// The arguments of the call around the point; an empty list outside a call.
+        /// </summary>
+        public static BaseArgumentListSyntax GetArgumentList(this SnapshotPoint point)
+        {
+            return point.TryGetParentNode(out SyntaxNode node, SyntaxKind.ArgumentList, SyntaxKind.BracketedArgumentList)
+                ? (BaseArgumentListSyntax) node
+                : SyntaxFactory.ArgumentList();
+        }
+
+        /// <summary>
+        /// Every overload of the method or constructor called around the point.
+        /// </summary>
+        public static IEnumerable<IMethodSymbol> GetPossibleMethods(this SnapshotPoint point)
+        {
+            if (point.GetSemanticModel() is not { } semanticModel)
+                return Enumerable.Empty<IMethodSymbol>();
+
+            // The call is looked up in the semantic model's own tree, so the node belongs to it.
+            SyntaxNode call = semanticModel.SyntaxTree.GetRoot().FindToken(point.GetAbsolutePositionInSyntaxTree()).Parent?.AncestorsAndSelf()
+                .FirstOrDefault(node => node is InvocationExpressionSyntax or BaseObjectCreationExpressionSyntax or ConstructorInitializerSyntax);
+            if (call == null)
+                return Enumerable.Empty<IMethodSymbol>();
+
+            return semanticModel.GetMemberGroup(call is InvocationExpressionSyntax invocation ? invocation.Expression : call).OfType<IMethodSymbol>();
+        }
+
         public static bool TryGetToken(this SnapshotPoint point, out SyntaxToken result)
         {
             result = default(SyntaxToken);

@@ -84,7 +84,7 @@ namespace DorbeFen {
 			int count = await stream.ReadIntAsync(cancellationToken);
 			// The prefix is not bounds-checked, so a negative value fails and a large one
 			// allocates that many bytes before reading.
-			return await NamedPipes.ReadExactlyAsync(stream, count, cancellationToken);
+			return await stream.ReadExactBytesAsync(count, cancellationToken);
 		}
 	}
 }

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Collections.Immutable;
+using System.Linq;
 using CSharpLogger;
 
 namespace CSharpLogger.Common;
@@ -38,6 +39,44 @@ internal static class Collections
 
         result = default!;
         return false;
+    }
+
+    public static bool TryGetFirst<T>(this IEnumerable<T> items, out T result)
+    {
+        return items.TryGet(_ => true, out result);
+    }
+
+    /// <summary>
+    /// True only when there is exactly one item.
+    /// </summary>
+    public static bool TryGetSingle<T>(this IEnumerable<T> items, out T result)
+    {
+        var first = items.Take(2).ToList();
+        result = first.Count == 1 ? first[0] : default!;
+        return first.Count == 1;
+    }
+
+    /// <summary>
+    /// Every item whose value is the largest, in their order.
+    /// </summary>
+    public static IEnumerable<T> WithMaxValue<T, TValue>(this IEnumerable<T> items, System.Func<T, TValue> selector)
+    {
+        var list = items.ToList();
+        if (list.Count == 0)
+        {
+            return list;
+        }
+
+        var maxValue = list.Max(selector);
+        return list.Where(item => Comparer<TValue>.Default.Compare(selector(item), maxValue) == 0);
+    }
+
+    /// <summary>
+    /// The first item ends on top.
+    /// </summary>
+    public static Stack<T> ToStack<T>(this IEnumerable<T> items)
+    {
+        return new Stack<T>(items.Reverse());
     }
 
     public static IEnumerable<(int Index, T Item)> WithIndex<T>(this IEnumerable<T> items)

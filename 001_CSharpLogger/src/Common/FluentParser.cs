@@ -42,4 +42,76 @@ internal class FluentParser
         Cursor = String.Length;
         return result;
     }
+
+    /// <summary>
+    /// Returns null, and does not move, when the string is not found.
+    /// </summary>
+    public string ReadUntil(string @string)
+    {
+        return TryReadUntil(@string, out var result) ? result : null;
+    }
+
+    public string ReadUntilOrEnd(string @string)
+    {
+        return TryReadUntil(@string, out var result) ? result : ReadToEnd();
+    }
+
+    /// <summary>
+    /// Stops at the end of the string.
+    /// </summary>
+    public FluentParser Skip(int count)
+    {
+        Cursor = Math.Min(Cursor + count, String.Length);
+        return this;
+    }
+
+    /// <summary>
+    /// Moves past the string when it comes next, after any whitespace.
+    /// </summary>
+    public bool Next(string @string)
+    {
+        var start = Cursor;
+        while (start < String.Length && char.IsWhiteSpace(String[start]))
+        {
+            start++;
+        }
+
+        if (string.CompareOrdinal(String, start, @string, 0, @string.Length) != 0)
+        {
+            return false;
+        }
+
+        Cursor = start + @string.Length;
+        return true;
+    }
+
+    public bool TrySkipAfter(string @string, StringComparison comparison)
+    {
+        var index = String.IndexOf(@string, Cursor, comparison);
+        if (index == -1)
+        {
+            return false;
+        }
+
+        Cursor = index + @string.Length;
+        return true;
+    }
+
+    /// <summary>
+    /// Moves past the next occurrence of the string, or to the end when there is none.
+    /// </summary>
+    public FluentParser SkipAfter(string @string)
+    {
+        if (!TrySkipAfter(@string, StringComparison.Ordinal))
+        {
+            Cursor = String.Length;
+        }
+
+        return this;
+    }
+}
+
+internal static class FluentParserFunctions
+{
+    public static FluentParser ToFluentParser(this string @string) => new(@string);
 }

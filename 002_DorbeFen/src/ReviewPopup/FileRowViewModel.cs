@@ -6,7 +6,7 @@ namespace DorbeFen.ReviewPopup;
 /// Key comes from the file, so a file keeps the same key in flat and tree mode.
 /// </summary>
 public sealed record FileRowViewModel(ReviewedFileMatch Match, int Depth, bool IsActive, bool IsInTree)
-    : ReviewRowViewModel(Match.File.Key, Depth, ImmutableList.Create(Match.File))
+    : ReviewRowViewModel(Match.File.GetRowKey(), Depth, ImmutableList.Create(Match.File))
 {
     public ReviewedFile File => Match.File;
 

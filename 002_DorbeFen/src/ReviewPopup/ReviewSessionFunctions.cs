@@ -2,12 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.Immutable;
 using System.Linq;
-using DorbeFen.FindInSolution;
-using DorbeFen.Find;
-using DorbeFen.GitChanges;
-using DorbeFen.Languages;
 using DorbeFen.ReviewPopup;
-using DorbeFen.WorkingDirtyFiles;
 using Microsoft.VisualStudio.Shell;
 using Microsoft.VisualStudio.Text;
 
