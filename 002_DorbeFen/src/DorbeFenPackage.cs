@@ -89,6 +89,11 @@ namespace DorbeFen
             // Fetched once and captured by the zen mode command and the layout monitor, so both
             // see the same options instance.
             GeneralOptions options = (GeneralOptions)GetDialogPage(typeof(GeneralOptions));
+            Logger.Instance.WithDestination(new OutputPaneDestination(PackageGuid, "CalsaLia"));
+            this.HandleOptionChanged(options);
+            options.OptionsApplied += changed => this.HandleOptionChanged(changed);
+            TextShortcutConfig.Instance = new(VisualStudio.GetUserSetting("CalsaLia", "TextShortcuts").ParseTextShortcuts().ToImmutableDictionary());
+            AutoUpdateFunctions.ListenForCloseAllRequests();
 
             OleMenuCommandService commandService = await GetServiceAsync(typeof(IMenuCommandService)) as OleMenuCommandService;
             // Command ids must match those declared in the menu resource under this command set; a

@@ -78,8 +78,8 @@ public static class Files
     }
 
     /// <summary>
-    /// Reads from the first "namespace " up to the next ";" or the end of the text, then trims.
-    /// This fits a file-scoped declaration.
+    /// Reads from the first "namespace " up to the next ";" or "{", or the end of the text, then
+    /// trims. This fits both a file-scoped and a block-scoped declaration.
     /// </summary>
     public static string GetNamespace(this string file)
     {
@@ -91,7 +91,7 @@ public static class Files
             throw new InvalidOperationException($"The file {file.Quoted()} does not contain a namespace declaration.");
         }
 
-        return (parser.ReadUntilOrEnd(";")).Trim();
+        return parser.ReadToEnd().Split(';', '{')[0].Trim();
     }
 
     public static string CreateEmptyFile(this string file)

@@ -337,11 +337,12 @@ namespace DorbeFen
             string newCaseText = string.Concat(cases.Select(switchCase => switchCase + Environment.NewLine));
             TextLine closeBraceLine = text.Lines.GetLineFromPosition(closeBrace.SpanStart);
 
-            // When both braces are on one line, everything between them is replaced. The close
-            // brace then moves to its own line, indented like the switch line.
+            // When both braces are on one line, the new cases go on lines of their own before the
+            // close brace, which moves to its own line, indented like the switch line. What is
+            // between the braces stays.
             if (closeBraceLine.LineNumber == text.Lines.GetLineFromPosition(openBrace.SpanStart).LineNumber)
             {
-                yield return (TextSpan.FromBounds(openBrace.Span.End, closeBrace.SpanStart),
+                yield return (new TextSpan(closeBrace.SpanStart, 0),
                     Environment.NewLine + newCaseText + switchNode.GetSwitchLineIndent());
                 yield break;
             }

@@ -85,9 +85,10 @@ namespace DorbeFen {
 		/// <param name="project">Project to create the function file for.</param>
 		/// <returns>Returns the <paramref name="functionFile"/>.</returns>
 		public static RelativePath CreateFunctionFile(this RelativePath functionFile, EnvDTE.Project project) {
-			// Stripping the extension twice turns "Home.Functions.cs" into "Home", giving the
-			// class name "HomeFunctions".
-			string componentName = functionFile.GetFileNameWithoutExtension().GetFileNameWithoutExtension();
+			// Stripping the extension twice, and the ".razor" of a code-behind file, turns
+			// "Home.Functions.cs" and "Home.razor.Functions.cs" into "Home", giving the class name
+			// "HomeFunctions".
+			string componentName = functionFile.GetFileNameWithoutExtension().GetFileNameWithoutExtension().TrimEnd(".razor");
 			// The namespace is taken from the source file, so the functions class shares the
 			// component's namespace.
 			string nameSpace = functionFile.GetSourceFilePathFromFunctionFile().GetAbsolutePath(project).GetNamespace();

@@ -84,8 +84,10 @@ namespace DorbeFen
 
     public static FrameworkElement CreateDiffBar(this ITrackingDiff diff, bool withShortcuts) =>
       CreateBar(
-        IconButton(ChevronUp, "Previous diff (Ctrl+H, P)"),
-        IconButton(ChevronDown, "Next diff (Ctrl+H, N)"), Separator(),
+        IconButton(ChevronUp, "Previous diff (Ctrl+H, P)",
+          () => VisualStudio.GetActiveWpfTextView()?.GoToReviewDiff(ReviewDiffDirection.Previous)),
+        IconButton(ChevronDown, "Next diff (Ctrl+H, N)",
+          () => VisualStudio.GetActiveWpfTextView()?.GoToReviewDiff(ReviewDiffDirection.Next)), Separator(),
         Button("Undo", "Undo this diff", withShortcuts ? "Ctrl+H, U" : null, UndoHover,
           execute: () => ReviewDiffFunctions.UndoDiffs(new[] { diff })),
         Button("Keep", "Keep this diff", withShortcuts ? "Ctrl+H, K" : null, KeepHover, KeepBackground,
@@ -104,7 +106,8 @@ namespace DorbeFen
       };
       // With a single file, the separator and the file navigation button are left out.
       return CreateBar(fileCount == 1 ? buttons : new[]{ buttons[0], buttons[1], Separator(),
-        Button($"File {bufferFiles.IndexOf(buffer) + 1} of {fileCount}  ›", "Next file with diffs")});
+        Button($"File {bufferFiles.IndexOf(buffer) + 1} of {fileCount}  ›", "Next file with diffs",
+          execute: () => VisualStudio.GetActiveWpfTextView()?.GoToReviewFile(ReviewDiffDirection.Next))});
     }
 
     static Border CreateBar(params UIElement[] children)

@@ -45,7 +45,15 @@ public static class ReviewDiffFunctions {
             return;
         }
 
-        if ( !ReviewDiff.Instance.TryGetReviewFile(VisualStudio.get_FilePath(snapshot.TextBuffer), VisualStudio.GetSolutionDirectoryOrEmpty(), ReviewToolWindowSettings.GetViewMode(), direction, out var reviewFile) )
+        view.GoToReviewFile(direction);
+    }
+
+    /// <summary>
+    /// Opens the next or previous file under review at its first or last diff.
+    /// </summary>
+    public static void GoToReviewFile(this IWpfTextView view, ReviewDiffDirection direction) {
+        var outliningManagerService = VisualStudio.GetGlobalSerive<IComponentModel>(typeof(SComponentModel)).GetService<IOutliningManagerService>();
+        if ( !ReviewDiff.Instance.TryGetReviewFile(VisualStudio.get_FilePath(view.TextDataModel.DocumentBuffer), VisualStudio.GetSolutionDirectoryOrEmpty(), ReviewToolWindowSettings.GetViewMode(), direction, out var reviewFile) )
             return;
 
         var reviewView = VisualStudio.OpenWpfTextViewInEditor(reviewFile);

@@ -201,9 +201,10 @@ namespace DorbeFen
             SyntaxTree tree = point.Snapshot.GetSyntaxTree();
 
             // FindNode with a one-character span returns the innermost node covering that
-            // character. GetSyntaxTree here throws instead of returning false when there is no
-            // tree.
-            result = tree.GetRoot().FindNode(new TextSpan(point.GetAbsolutePositionInSyntaxTree(), 1));
+            // character; at the end of the text there is none, so the span is empty there.
+            // GetSyntaxTree here throws instead of returning false when there is no tree.
+            int position = point.GetAbsolutePositionInSyntaxTree();
+            result = tree.GetRoot().FindNode(new TextSpan(position, position < tree.Length ? 1 : 0));
             return result != null;
         }
 
@@ -1063,11 +1064,10 @@ namespace DorbeFen
 
         public static TextSpan GetTextSpan(this BlockSyntax block)
         {
-            // Starts one character past the end of the token before the open brace, so the span
-            // begins after that token and one following character, usually a space or line break.
-            // If no whitespace follows that token, the brace itself is skipped. The span ends
-            // after the close brace, so it covers the brace pair and everything between them.
-            int start = block.OpenBraceToken.GetPreviousToken().Span.End + 1;
+            // Starts at the end of the token before the open brace, so the whitespace or line break
+            // before the brace is replaced too. The span ends after the close brace, so it covers
+            // the brace pair and everything between them.
+            int start = block.OpenBraceToken.GetPreviousToken().Span.End;
             int end = block.CloseBraceToken.Span.End;
 
             return new TextSpan(start, end - start);

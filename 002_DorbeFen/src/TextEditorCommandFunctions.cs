@@ -115,6 +115,7 @@ namespace DorbeFen
                         var unclosedCharacter = unclosedCharacters.Pop();
                         yield return (nextCharPosition, unclosedCharacter.GetClosingCharacter());
                         insertedCharCount++;
+                        nextCharPosition++;
                     }
                     unclosedCharacters.Pop();
                 }
@@ -373,7 +374,7 @@ namespace DorbeFen
                     if (node is BlockSyntax block && block.CanConvertToSingleStatement())
                     {
                         editor.TextView.ReplaceText(block.GetTextSpan().GetSnapshotSpan(editor.Snapshot), 
-                            block.GetSingleStatementBody(editor));
+                            " " + block.GetSingleStatementBody(editor));
                         return TextEditorCommandResult.Stop;
                     }
                 }
@@ -416,9 +417,9 @@ namespace DorbeFen
             var parentNode = block.GetParentOrThrow();
             if (parentNode.IsLambdaNode())
             {
-                // Lambdas get the bare expression on the same line, with the trailing semicolon
-                // removed.
-                return statement.ToString().Trim().TrimEnd(";");
+                // Lambdas get the bare expression on the same line, without "return" and the
+                // trailing semicolon.
+                return statement is ReturnStatementSyntax { Expression: { } returned } ? returned.ToString() : statement.ToString().Trim().TrimEnd(";");
             }
 
             var indentString = braceIndentLevel.GetNextIntentString();
@@ -752,7 +753,7 @@ namespace DorbeFen
                 return false;
             }
 
-            editor.Caret.MoveTo(new SnapshotPoint(snapshot, positionFound));
+            editor.Caret.MoveTo(new SnapshotPoint(snapshot, positionFound + 1));
             return true;
         }
 

@@ -58,6 +58,7 @@ namespace DorbeFen
                     .RegisterCommand(265, TextEditorCommandFunctions.ExecuteConvertToExpressionBody))
                 .RegisterCommand(266, TextEditorCommandFunctions.ExecuteGoToClosingCharacter)
                 .RegisterCommand(267, TextEditorCommandFunctions.ExecuteGoToOpeningCharacter)
+                .RegisterCommand(268, TextEditorCommandFunctions.ExecuteAutoCompleteUnclosedBracket)
                 .RegisterCommand(269, TextEditorCommandFunctions.ExecuteMarkBinarySerializable)
                 .RegisterCommand(270, InsertClassIntoRazorCssFileFunctions.ExecuteInsertClassIntoRazorCssFile)
                 .RegisterCommand(271, InsertRazorFileTemplateFunctions.ExecuteInsertRazorFileTemplate)
