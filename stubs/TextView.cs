@@ -69,7 +69,7 @@ public sealed class TextCaret(TextView view, int position) : ITextCaret
 {
     private ITrackingPoint _point = view.TextSnapshot.CreateTrackingPoint(position, PointTrackingMode.Positive);
 
-    public CaretPosition Position => new(new VirtualSnapshotPoint(_point.GetPoint(view.TextSnapshot)), null, PositionAffinity.Successor);
+    public CaretPosition Position => new(new VirtualSnapshotPoint(_point.GetPoint(view.TextSnapshot)), new MappingPoint(), PositionAffinity.Successor);
 
     public CaretPosition MoveTo(SnapshotPoint bufferPosition)
     {
@@ -100,6 +100,16 @@ public sealed class TextCaret(TextView view, int position) : ITextCaret
     public bool OverwriteMode => false;
     public bool IsHidden { get; set; }
     public event EventHandler<CaretPositionChangedEventArgs> PositionChanged { add { } remove { } }
+
+    private sealed class MappingPoint : IMappingPoint
+    {
+        public ITextBuffer AnchorBuffer => throw new NotSupportedException();
+        public IBufferGraph BufferGraph => throw new NotSupportedException();
+        public SnapshotPoint? GetPoint(ITextBuffer targetBuffer, PositionAffinity affinity) => throw new NotSupportedException();
+        public SnapshotPoint? GetPoint(ITextSnapshot targetSnapshot, PositionAffinity affinity) => throw new NotSupportedException();
+        public SnapshotPoint? GetPoint(Predicate<ITextBuffer> match, PositionAffinity affinity) => throw new NotSupportedException();
+        public SnapshotPoint? GetInsertionPoint(Predicate<ITextBuffer> match) => throw new NotSupportedException();
+    }
 }
 
 /// <summary>

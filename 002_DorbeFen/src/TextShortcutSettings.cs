@@ -25,7 +25,7 @@ namespace DorbeFen
 
         public void SaveSettingsToStorage()
         {
-            DorbeFenPackageFunctions.SaveTextShortcuts(_textShortcuts);
+            TextShortcutFunctions.SaveTextShortcuts(_textShortcuts);
             // Listeners are told after every save, not only after an import.
             SettingsImported?.Invoke(this, System.EventArgs.Empty);
         }
@@ -35,7 +35,7 @@ namespace DorbeFen
             ErrorHandler.ThrowOnFailure(reader.ReadSettingString(PropertyName, out var textShortcuts));
             // The result is discarded. This line serves only to run the parse and conversion, so a
             // parse error thrown here stops the import before the field changes.
-            Dictionaries.ToImmutableDictionary(DorbeFenPackageFunctions.ParseTextShortcuts(textShortcuts));
+            Dictionaries.ToImmutableDictionary(TextShortcutFunctions.ParseTextShortcuts(textShortcuts));
             _textShortcuts = textShortcuts;
         }
 

@@ -21,15 +21,15 @@ public class TextShortcutToolWindow : ToolWindowPane
                           HorizontalScrollBarVisibility = ScrollBarVisibility.Auto,
                           FontFamily = new FontFamily("Consolas"),
                           FontSize = 14,
-                          Text = DorbeFenPackageFunctions.SortTextShortcuts(VisualStudio.GetUserSetting("CalsaLia", "TextShortcuts"))
+                          Text = TextShortcutFunctions.SortTextShortcuts(VisualStudio.GetUserSetting("CalsaLia", "TextShortcuts"))
                       };
         // Every edit is saved immediately, with no debounce.
-        textBox.TextChanged += (sender, args) => DorbeFenPackageFunctions.SaveTextShortcuts(textBox.Text);
+        textBox.TextChanged += (sender, args) => TextShortcutFunctions.SaveTextShortcuts(textBox.Text);
         textBox.IsVisibleChanged += (sender, args) =>
                                     {
                                         // Setting Text here raises TextChanged, so the sorted text
                                         // is also saved each time the window becomes visible.
-                                        if (textBox.IsVisible) textBox.Text = DorbeFenPackageFunctions.SortTextShortcuts(textBox.Text);
+                                        if (textBox.IsVisible) textBox.Text = TextShortcutFunctions.SortTextShortcuts(textBox.Text);
                                     };
         Content = textBox;
 
@@ -39,7 +39,7 @@ public class TextShortcutToolWindow : ToolWindowPane
 
     private void HandleSettingsImported(object sender, EventArgs args)
     {
-        ((TextBox)Content).Text = DorbeFenPackageFunctions.SortTextShortcuts(VisualStudio.GetUserSetting("CalsaLia", "TextShortcuts"));
+        ((TextBox)Content).Text = TextShortcutFunctions.SortTextShortcuts(VisualStudio.GetUserSetting("CalsaLia", "TextShortcuts"));
     }
 
     protected override void Dispose(bool disposing)
