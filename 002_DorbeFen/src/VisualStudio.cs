@@ -422,7 +422,7 @@ namespace DorbeFen
             return caret.Position == 0 ? new TextExtent(new SnapshotSpan(caret, 0), false) : navigator.GetExtentOfWord(caret - 1);
         }
 
-        public static string GetText(this TextExtent extent, ITextView textView) => extent.Span.TranslateTo(textView.TextSnapshot, SpanTrackingMode.EdgeExclusive).GetText();
+        public static string GetText(this TextExtent extent, ITextView textView) => extent.Span.GetText();
 
         /// <summary>
         /// The first of the characters at the position or after it.
