@@ -482,12 +482,17 @@ namespace DorbeFen
             AppDomain.CurrentDomain.GetAssemblies().Select(assembly => assembly.GetType(typeName, false)).FirstOrDefault(type => type != null);
 
         /// <summary>
+        /// Found once; until Roslyn's editor assembly is loaded it is looked for again on each call.
+        /// </summary>
+        private static System.Reflection.MethodInfo? _getOpenDocumentMethod;
+
+        /// <summary>
         /// The C# document of an open buffer, at the snapshot's text; null for a buffer that is not
         /// C#.
         /// </summary>
         public static Document? GetOpenDocumentInCurrentContextWithChanges(this ITextSnapshot snapshot) =>
-            (Document?)FindLoadedType("Microsoft.CodeAnalysis.Text.Extensions")
-                ?.GetMethod(nameof(GetOpenDocumentInCurrentContextWithChanges), [typeof(ITextSnapshot)])
+            (Document?)(_getOpenDocumentMethod ??= FindLoadedType("Microsoft.CodeAnalysis.Text.Extensions")
+                ?.GetMethod(nameof(GetOpenDocumentInCurrentContextWithChanges), [typeof(ITextSnapshot)]))
                 ?.Invoke(null, [snapshot]);
 
         /// <summary>
