@@ -29,7 +29,7 @@ public sealed class TextView : ITextView
     public ITextSelection Selection => throw new NotSupportedException();
     public IViewScroller ViewScroller => throw new NotSupportedException();
     public ITextViewModel TextViewModel => throw new NotSupportedException();
-    public ITextDataModel TextDataModel => throw new NotSupportedException();
+    public ITextDataModel TextDataModel => new DataModel(TextBuffer);
     public IBufferGraph BufferGraph => throw new NotSupportedException();
     public ITextViewRoleSet Roles => throw new NotSupportedException();
     public IEditorOptions Options => throw new NotSupportedException();
@@ -60,6 +60,14 @@ public sealed class TextView : ITextView
     public void Close() => throw new NotSupportedException();
     public void QueueSpaceReservationStackRefresh() => throw new NotSupportedException();
     public ITextViewLine GetTextViewLineContainingBufferPosition(SnapshotPoint bufferPosition) => throw new NotSupportedException();
+
+    private sealed class DataModel(ITextBuffer buffer) : ITextDataModel
+    {
+        public ITextBuffer DocumentBuffer => buffer;
+        public ITextBuffer DataBuffer => throw new NotSupportedException();
+        public IContentType ContentType => throw new NotSupportedException();
+        public event EventHandler<TextDataModelContentTypeChangedEventArgs> ContentTypeChanged { add { } remove { } }
+    }
 }
 
 /// <summary>

@@ -198,11 +198,10 @@ namespace DorbeFen
         {
             result = null;
 
-            SyntaxTree tree = point.Snapshot.GetSyntaxTree();
+            if (!point.Snapshot.TryGetSyntaxTree(out SyntaxTree tree)) return false;
 
             // FindNode with a one-character span returns the innermost node covering that
             // character; at the end of the text there is none, so the span is empty there.
-            // GetSyntaxTree here throws instead of returning false when there is no tree.
             int position = point.GetAbsolutePositionInSyntaxTree();
             result = tree.GetRoot().FindNode(new TextSpan(position, position < tree.Length ? 1 : 0));
             return result != null;

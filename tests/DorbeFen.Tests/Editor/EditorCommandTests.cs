@@ -11,8 +11,8 @@ namespace DorbeFen.Tests.Editor;
 
 public class EditorCommandTests
 {
-    private static TextEditor Editor(string text, int caret) =>
-        new(new TextStructureNavigator(), new TextView(new TextBuffer(text, "/solution/A.cs"), caret), null, null, null);
+    private static TextEditor Editor(string text, int caret, string file = "/solution/A.cs") =>
+        new(new TextStructureNavigator(), new TextView(new TextBuffer(text, file), caret), null, null, null);
 
     private static string Lines(params string[] lines) => string.Join(Environment.NewLine, lines);
 
@@ -96,6 +96,14 @@ public class EditorCommandTests
         Assert.Equal(TextEditorCommandResult.Stop, result);
         Assert.Equal("x = DateTime.Now;", editor.Text);
         Assert.Equal(12, editor.CaretPosition);
+    }
+
+    [Fact]
+    public void Enter_in_a_view_without_a_syntax_tree_is_passed_on()
+    {
+        var editor = Editor("<p>@Model.Name</p>", 3, "/solution/Index.cshtml");
+
+        Assert.Equal(TextEditorCommandResult.Continue, TextEditorCommandFunctions.ExecuteCorrectMethodAlignment(new EditorCommandInput(3, Guid.Empty, IntPtr.Zero), editor));
     }
 
     [Fact]
