@@ -151,6 +151,7 @@ public static class DorbeFenPackageFunctions {
     public static TextEditorCommandHandler RegisterCommand(this TextEditorCommandHandler handler, int commandId, Func<EditorCommandInput, TextEditor, TextEditorCommandResult> commandHandler) {
         // Each handler wraps its own command id and returns Continue for any other command, so the
         // handlers can be chained.
+        handler.CommandIds = handler.CommandIds.Add(commandId);
         handler.Commands = handler.Commands.Add((input, editor) =>
             IsCalsaLiaCommand(input, commandId) ? commandHandler(input, editor) : TextEditorCommandResult.Continue);
         return handler;

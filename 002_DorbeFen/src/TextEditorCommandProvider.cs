@@ -76,6 +76,7 @@ namespace DorbeFen
 
         public TextEditor Editor { get; }
         public ImmutableList<Func<EditorCommandInput, TextEditor, TextEditorCommandResult>> Commands { get; internal set; }
+        public ImmutableHashSet<int> CommandIds { get; internal set; } = ImmutableHashSet<int>.Empty;
 
         public TextEditorCommandHandler(TextEditor editor, ImmutableList<Func<EditorCommandInput, TextEditor, TextEditorCommandResult>> commands)
         {
@@ -89,7 +90,13 @@ namespace DorbeFen
         public int QueryStatus(ref Guid pguidCmdGroup, uint cCmds, OLECMD[] prgCmds, IntPtr pCmdText)
         {
             using var _ = new LogTaskPerformance(nameof(TextEditorCommandHandler) + ".Next." + nameof(QueryStatus));
-            // Status queries are never answered here; they all go to the next target.
+            // Ids registered through RegisterCommand in the package's command set are answered as
+            // enabled; every other query, the package's own commands included, goes to the next target.
+            if (pguidCmdGroup == DorbeFenPackage.CommandSet && CommandIds.Contains((int)prgCmds[0].cmdID))
+            {
+                prgCmds[0].cmdf = (uint)(OLECMDF.OLECMDF_SUPPORTED | OLECMDF.OLECMDF_ENABLED);
+                return VSConstants.S_OK;
+            }
             return _nextCommandHandler.QueryStatus(ref pguidCmdGroup, cCmds, prgCmds, pCmdText);
         }
 
