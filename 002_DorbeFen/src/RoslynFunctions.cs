@@ -327,8 +327,7 @@ namespace DorbeFen
 
         public static bool TryGetNodeUnderCaret(this Microsoft.VisualStudio.Text.Editor.ITextView textView, out SyntaxNode result)
         {
-            result = null;
-            return textView.TextSnapshot.TryGetSyntaxTree(out _) && textView.GetCaretSnapshotPoint().TryGetNode(out result);
+            return textView.GetCaretSnapshotPoint().TryGetNode(out result);
         }
 
         public static bool TryGetTokenUnderCaret(this Microsoft.VisualStudio.Text.Editor.ITextView textView, out SyntaxToken result)
