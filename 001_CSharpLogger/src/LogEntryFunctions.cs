@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.Immutable;
 using System.Diagnostics;
+using System.Globalization;
 using System.Linq;
 using CSharpLogger.Common;
 
@@ -231,7 +232,7 @@ namespace CSharpLogger
       }
 
       // Other values are quoted only when they contain spaces, so numbers and GUIDs stay unquoted.
-      return value.ToString().EscapeLogEntryPropertyValue().QuoteIfContainsSpaces();
+      return (value?.ToString() ?? "null").EscapeLogEntryPropertyValue().QuoteIfContainsSpaces();
     }
 
     public static string EscapeLogEntryTitle(this string title)
@@ -247,7 +248,7 @@ namespace CSharpLogger
     public static string ToLogEntryTextString(this DateTime dateTime)
     {
       // Seven fractional digits keep the full tick precision of DateTime.
-      return dateTime.ToString("yyyy-MM-dd HH:mm:ss.fffffff");
+      return dateTime.ToString("yyyy-MM-dd HH:mm:ss.fffffff", CultureInfo.InvariantCulture);
     }
   }
 }

@@ -163,10 +163,9 @@ namespace CSharpLogger
 
     public static Logger WithDestination(this Logger logger, ILogDestination @new)
     {
-      // Changes the given logger and returns that same object, not a copy, and does so without
-      // taking LockObject.
-      logger.Pipe = logger.Pipe.WithDestination(@new);
-      return logger;
+      // Changes the given logger and returns that same object, not a copy, under the same lock as
+      // Log and WithPipe.
+      return logger.WithPipe(pipe => pipe.WithDestination(@new));
     }
 
     public static Logger AddDestination(this Logger logger, ILogDestination destination)

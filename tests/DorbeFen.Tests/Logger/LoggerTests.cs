@@ -183,11 +183,30 @@ public class LoggerTests
     }
 
     [Fact]
-    public void The_text_form_quotes_and_escapes_string_values()
+    public void The_text_form_quotes_and_escapes_string_values_and_writes_null_ones()
     {
         var entry = new LogEntry("Title", [("A", 1), ("B", "x \"y\"")], new DateTime(2024, 1, 2, 3, 4, 5));
 
         Assert.Equal("2024-01-02 03:04:05.0000000: Title. A=1, B=\"x \\\"y\\\"\"", entry.ToLogEntryText());
+        Assert.Equal("2024-01-02 03:04:05.0000000: Watch. Value=null", new LogEntry("Watch", [("Value", null)], new DateTime(2024, 1, 2, 3, 4, 5)).ToLogEntryText());
+    }
+
+    [Fact]
+    public void A_destination_set_while_another_thread_logs_is_kept()
+    {
+        var (logger, _) = NewLogger();
+        var writer = new Thread(() => { for (var i = 0; i < 1_000; i++) logger.Log("entry " + i); }) { IsBackground = true };
+        writer.Start();
+
+        while (writer.IsAlive)
+        {
+            var destination = LogBuffer.Empty;
+            logger.WithDestination(destination);
+            lock (logger.LockObject)
+            {
+                Assert.Same(destination, logger.Destination);
+            }
+        }
     }
 
     [Fact]
