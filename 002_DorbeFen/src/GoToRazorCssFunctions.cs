@@ -67,7 +67,7 @@ namespace DorbeFen {
 					return;
 				}
 				if (cssFile.TryMoveCssFileWithDialog(foundRazorFile, project, out RelativePath movedCssFile)) {
-					movedCssFile.OpenFile(project);
+					foundRazorFile.OpenFile(project);
 				}
 			} else {
 				expectedRazorFile.OpenFile(project);

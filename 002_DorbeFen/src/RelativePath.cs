@@ -45,8 +45,8 @@ public readonly struct RelativePath : IEquatable<RelativePath>
 
     public override int GetHashCode()
     {
-        // Lower-casing keeps the hash consistent with case-insensitive equality. A default
-        // instance has a null Value and hashes to 0.
-        return Value?.ToLower().GetHashCode() ?? 0;
+        // The ordinal case-insensitive hash keeps the hash consistent with equality under any
+        // culture. A default instance has a null Value and hashes to 0.
+        return Value == null ? 0 : StringComparer.OrdinalIgnoreCase.GetHashCode(Value);
     }
 }

@@ -183,10 +183,8 @@ namespace DorbeFen
 
         public static IEnumerable<SyntaxNode> GerParentNodesAndSelf(this SyntaxNode node)
         {
-            // Despite the name, this returns the root and every node that overlaps this node's
-            // span, including nodes nested under this node, ordered from the outermost node
-            // inward.
-            return node.SyntaxTree.GetRoot().DescendantNodesAndSelf(node.Span);
+            // This node and its ancestors, from this node out to the root.
+            return node.AncestorsAndSelf();
         }
 
         public static bool ContainsParentOrSelf(this SyntaxNode node, Func<SyntaxNode, bool> predicate)
