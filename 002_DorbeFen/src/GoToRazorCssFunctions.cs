@@ -66,7 +66,7 @@ namespace DorbeFen {
 					VisualStudio.ShowMessageBox("The corresponding .razor file " + expectedRazorFile.Quoted() + " doens't exists");
 					return;
 				}
-				if (cssFile.TryMoveCssFileWithDialog(foundRazorFile, project, out RelativePath movedCssFile)) {
+				if (cssFile.TryMoveCssFileWithDialog(foundRazorFile, project, out _)) {
 					foundRazorFile.OpenFile(project);
 				}
 			} else {
