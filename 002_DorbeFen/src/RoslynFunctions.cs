@@ -958,8 +958,6 @@ namespace DorbeFen
                 case MethodDeclarationSyntax:
                 case LocalFunctionStatementSyntax:
                 case LambdaExpressionSyntax:
-                // Any parenthesized expression counts here, not only lambdas.
-                case ParenthesizedExpressionSyntax:
                     return true;
 
                 default:
