@@ -54,7 +54,7 @@ public record LogEntry
     /// <summary>
     /// Titles are written as they are, so quoted Windows paths stay readable.
     /// </summary>
-    public static readonly char[] LogEntryTitleEscapeCaharacters = [];
+    public static readonly char[] LogEntryTitleEscapeCharacters = [];
 
     /// <summary>
     /// String values are written inside quotes, so a quote in the value is escaped.

@@ -237,7 +237,7 @@ namespace CSharpLogger
 
     public static string EscapeLogEntryTitle(this string title)
     {
-      return Strings.EscapeCharacters(title, LogEntry.LogEntryTitleEscapeCaharacters);
+      return Strings.EscapeCharacters(title, LogEntry.LogEntryTitleEscapeCharacters);
     }
 
     public static string EscapeLogEntryPropertyValue(this string value)

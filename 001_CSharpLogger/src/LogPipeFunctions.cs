@@ -58,22 +58,17 @@ public static class LogPipeFunctions
     {
         if (pipe.Options.FlushSpamInterval != TimeSpan.Zero)
         {
-            RunIfHitsDelay(_logPipe =>
-            {
-                var newLogPipe = _logPipe.WriteSpam();
-                return newLogPipe;
-            }, pipe.FlushSpamInterval);
+            RunIfHitsDelay(logPipe => logPipe.WriteSpam(), pipe.FlushSpamInterval);
         }
 
         return pipe;
 
         void RunIfHitsDelay(Func<LogPipe, LogPipe> action, TimeSpan delay)
         {
-            // A TimeSpan tick is 100 ns, so 10,000 ticks make a millisecond.
-            var delayMilliseconds = delay.Ticks / 10_000;
+            var delayMilliseconds = delay.Ticks / TimeSpan.TicksPerMillisecond;
             // Assumes roughly 100 ms per tick: with a 2,000 ms interval the action runs on every
             // 20th tick. Intervals of 100 ms or less run on every tick.
-            if (delayMilliseconds > 100 && tickCount % (delayMilliseconds / 100) != 0)
+            if (delayMilliseconds > LogPipe.TickIntervalMs && tickCount % (delayMilliseconds / LogPipe.TickIntervalMs) != 0)
             {
                 return;
             }
@@ -264,8 +259,7 @@ public static class LogPipeFunctions
         {
             if (entry.IsSpam(pipe))
             {
-                var newSpam = pipe.AddSpam(entry);
-                return new LogPipeResult(newSpam, ImmutableList<LogEntry>.Empty);
+                return new LogPipeResult(pipe.AddSpam(entry), ImmutableList<LogEntry>.Empty);
             }
 
             if (pipe.HasSpam)
@@ -330,9 +324,9 @@ public static class LogPipeFunctions
 
     public static LogSpam AddLogEntryToSpam(this LogSpam spam, LogEntry entry)
     {
-        if (spam.TryGetLogSpamEntry(entry.Identifier, out var typeEntry))
+        if (spam.TryGetLogSpamEntry(entry.Identifier, out var spamEntry))
         {
-            return spam.WithSpamEntry(typeEntry.AddLogEntry(entry));
+            return spam.WithSpamEntry(spamEntry.AddLogEntry(entry));
         }
 
         return spam.WithSpamEntry(entry.ToLogSpamEntry());

@@ -192,7 +192,7 @@ namespace CSharpLogger
 
     public static Logger WithDestinations(this Logger logger, params ILogDestination[] destinations)
     {
-      return logger.WithDestination(new MultiLogDestination(destinations.ToArray().ToImmutableList()));
+      return logger.WithDestination(new MultiLogDestination(destinations.ToImmutableList()));
     }
 
     public static void LogTime(this string taskName, Stopwatch clock)
@@ -239,7 +239,7 @@ namespace CSharpLogger
     /// </summary>
     static LoggerFunctions()
     {
-      TickTimer = new System.Timers.Timer(100);
+      TickTimer = new System.Timers.Timer(LogPipe.TickIntervalMs);
       TickTimer.Elapsed += (s, e) =>
       {
         TimerTicks++;
