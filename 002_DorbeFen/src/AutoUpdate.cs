@@ -26,7 +26,7 @@ public static class AutoUpdate
     {
         ThreadHelper.ThrowIfNotOnUIThread(nameof(ShowBar));
         CloseBar();
-        var shell = VisualStudio.GetGlobalSerive<IVsShell>(typeof(SVsShell));
+        var shell = VisualStudio.GetGlobalService<IVsShell>(typeof(SVsShell));
         ErrorHandler.ThrowOnFailure(shell.GetProperty((int)__VSSPROPID7.VSSPROPID_MainWindowInfoBarHost, out var host));
         var model = new InfoBarModel(
             message,
@@ -34,7 +34,7 @@ public static class AutoUpdate
                 ? (IVsInfoBarActionItem)new InfoBarHyperlink(action.Text, action)
                 : new InfoBarButton(action.Text, action)),
             isCloseButtonVisible: true);
-        _bar = VisualStudio.GetGlobalSerive<IVsInfoBarUIFactory>(typeof(SVsInfoBarUIFactory)).CreateInfoBar(model);
+        _bar = VisualStudio.GetGlobalService<IVsInfoBarUIFactory>(typeof(SVsInfoBarUIFactory)).CreateInfoBar(model);
         _bar.Advise(new InfoBarEvents(), out _);
         ((IVsInfoBarHost)host).AddInfoBar(_bar);
     }

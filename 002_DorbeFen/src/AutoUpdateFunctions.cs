@@ -164,7 +164,7 @@ if ($ReopenFile -and (Test-Path -LiteralPath $ReopenFile)) {
         public static bool IsExperimentalInstance()
         {
             ThreadHelper.ThrowIfNotOnUIThread(nameof(IsExperimentalInstance));
-            var shell = VisualStudio.GetGlobalSerive<IVsShell>(typeof(SVsShell));
+            var shell = VisualStudio.GetGlobalService<IVsShell>(typeof(SVsShell));
             ErrorHandler.ThrowOnFailure(shell.GetProperty((int)__VSSPROPID.VSSPROPID_VirtualRegistryRoot, out var shellMode));
             // Experimental instances use a registry root whose name ends in "Exp".
             return ((string)shellMode).EndsWith("Exp", StringComparison.OrdinalIgnoreCase);

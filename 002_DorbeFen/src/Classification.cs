@@ -4,7 +4,7 @@ namespace DorbeFen;
 
 internal static class Classification
 {
-    public static IClassificationType GetClassificationTypeOfThrow(
+    public static IClassificationType GetClassificationTypeOrThrow(
         this IClassificationTypeRegistryService service, string type)
     {
         // A null lookup result becomes an exception that names the missing classification type.

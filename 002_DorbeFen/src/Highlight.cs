@@ -108,7 +108,7 @@ public class NamedParameterClassifier : IClassifier {
         // empty. The change event makes the editor ask again.
         return GetCachedClassifications(span)
             .Select(classification =>
-                new ClassificationSpan(classification.TextSpan.GetSnapshotSpan(span.Snapshot), ClassificationTypeRegistry.GetClassificationTypeOfThrow(classification.ClassificationType)))
+                new ClassificationSpan(classification.TextSpan.GetSnapshotSpan(span.Snapshot), ClassificationTypeRegistry.GetClassificationTypeOrThrow(classification.ClassificationType)))
             .ToList();
     }
 

@@ -37,7 +37,7 @@ public static class ReviewDiffFunctions {
         // used then.
         var caretPosition = view.Caret.Position.Point.GetPoint(snapshot, PositionAffinity.Successor)
             ?? view.Caret.Position.Point.GetPoint(snapshot, PositionAffinity.Predecessor);
-        var outliningManagerService = VisualStudio.GetGlobalSerive<IComponentModel>(typeof(SComponentModel)).GetService<IOutliningManagerService>();
+        var outliningManagerService = VisualStudio.GetGlobalService<IComponentModel>(typeof(SComponentModel)).GetService<IOutliningManagerService>();
 
         if ( caretPosition != null
           && ReviewDiff.Instance.TrackingDiffsByBuffer[snapshot.TextBuffer].TryGetReviewDiff(snapshot, caretPosition.Value.Position, direction, out var reviewDiff) ) {
@@ -52,7 +52,7 @@ public static class ReviewDiffFunctions {
     /// Opens the next or previous file under review at its first or last diff.
     /// </summary>
     public static void GoToReviewFile(this IWpfTextView view, ReviewDiffDirection direction) {
-        var outliningManagerService = VisualStudio.GetGlobalSerive<IComponentModel>(typeof(SComponentModel)).GetService<IOutliningManagerService>();
+        var outliningManagerService = VisualStudio.GetGlobalService<IComponentModel>(typeof(SComponentModel)).GetService<IOutliningManagerService>();
         if ( !ReviewDiff.Instance.TryGetReviewFile(VisualStudio.get_FilePath(view.TextDataModel.DocumentBuffer), VisualStudio.GetSolutionDirectoryOrEmpty(), ReviewToolWindowSettings.GetViewMode(), direction, out var reviewFile) )
             return;
 

@@ -181,7 +181,7 @@ namespace DorbeFen
                    .Reverse();
         }
 
-        public static IEnumerable<SyntaxNode> GerParentNodesAndSelf(this SyntaxNode node)
+        public static IEnumerable<SyntaxNode> GetParentNodesAndSelf(this SyntaxNode node)
         {
             // This node and its ancestors, from this node out to the root.
             return node.AncestorsAndSelf();
@@ -189,7 +189,7 @@ namespace DorbeFen
 
         public static bool ContainsParentOrSelf(this SyntaxNode node, Func<SyntaxNode, bool> predicate)
         {
-            return node.GerParentNodesAndSelf().Any(predicate);
+            return node.GetParentNodesAndSelf().Any(predicate);
         }
 
         public static bool TryGetNode(this SnapshotPoint point, out SyntaxNode result)
@@ -1038,7 +1038,7 @@ namespace DorbeFen
             return HorizontalIndent.Level(point.GetContainingLine().GetIndentLength() / 4);
         }
 
-        public static string GetNextIntentString(this int indent)
+        public static string GetNextIndentString(this int indent)
         {
             return GetIndentString(indent + 1);
         }

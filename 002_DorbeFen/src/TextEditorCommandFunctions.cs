@@ -25,7 +25,7 @@ namespace DorbeFen
 
                 var sb = new StringBuilder();
                 sb.AppendLine();
-                Identation.AppendIndent(sb, editor.CaretSnapshotPoint.GetLineIndent());
+                Indentation.AppendIndent(sb, editor.CaretSnapshotPoint.GetLineIndent());
 
                 VisualStudio.InsertText(editor.TextView, editor.CaretPosition, sb.ToString());
                 return TextEditorCommandResult.Stop;
@@ -73,9 +73,9 @@ namespace DorbeFen
         {
             using (PerformanceLogFunctions.Measure("ExecuteAutoCompleteUnclosedBracket"))
             {
-                foreach (var (position, chararacter) in editor.Text.GetAutoCompleteInsertions(editor.CaretPosition))
+                foreach (var (position, character) in editor.Text.GetAutoCompleteInsertions(editor.CaretPosition))
                 {
-                    VisualStudio.InsertText(editor.TextView, position, chararacter.ToString());
+                    VisualStudio.InsertText(editor.TextView, position, character.ToString());
                 }
                 
                 return TextEditorCommandResult.Stop;
@@ -157,7 +157,7 @@ namespace DorbeFen
                     var indent = editor.CaretSnapshotPoint.GetLineIndent();
 
                     // The leading comma divides the new arguments from the ones already entered.
-                    var insertion = Identation.AppendIndent(new StringBuilder().Append(","), indent)
+                    var insertion = Indentation.AppendIndent(new StringBuilder().Append(","), indent)
                         .Append(missingParameters.GetNamedParametersCode(indent))
                         .ToString();
 
@@ -198,7 +198,7 @@ namespace DorbeFen
                     var indent = editor.CaretSnapshotPoint.GetLineIndent();
                     // Parameters that go on separate lines are indented one level deeper than the
                     // line that holds the call.
-                    var insertion = missingParameters.GetNamedParametersCode(indent.IncremenentLevel());
+                    var insertion = missingParameters.GetNamedParametersCode(indent.IncrementLevel());
 
                     int nextCaretPosition = editor.CaretPosition;
                     VisualStudio.InsertText(editor.TextView, editor.TextView.GetPrecedingNonWhiteSpaceCharPosition() + 1, insertion);
@@ -218,7 +218,7 @@ namespace DorbeFen
             {
                 // Only characters in ClosingCharacters qualify. Watch windows keep the normal
                 // typing behavior.
-                if (!(input.IsCharactedTyped && input.TryGetTypedChar(out var typedChar) && ClosingCharacters.Contains(typedChar)) ||
+                if (!(input.IsCharacterTyped && input.TryGetTypedChar(out var typedChar) && ClosingCharacters.Contains(typedChar)) ||
                     editor.TextView.IsWatchWindow())
                 {
                     return TextEditorCommandResult.Continue;
@@ -298,7 +298,7 @@ namespace DorbeFen
                 // In Razor files the completion session is dismissed when a non-identifier
                 // character is typed. The result is Continue, so the character is still typed as
                 // normal.
-                if (!input.IsCharactedTyped || !input.TryGetTypedChar(out var typedChar) || 
+                if (!input.IsCharacterTyped || !input.TryGetTypedChar(out var typedChar) || 
                     typedChar.IsIdentifierChar() || !editor.IsRazorFile())
                 {
                     return TextEditorCommandResult.Continue;
@@ -422,7 +422,7 @@ namespace DorbeFen
                 return statement is ReturnStatementSyntax { Expression: { } returned } ? returned.ToString() : statement.ToString().Trim().TrimEnd(";");
             }
 
-            var indentString = braceIndentLevel.GetNextIntentString();
+            var indentString = braceIndentLevel.GetNextIndentString();
             if (parentNode.IsFunction())
             {
                 // A return statement gives its expression only. If the return has no expression,
@@ -577,7 +577,7 @@ namespace DorbeFen
 
             foreach (var (index, parameter) in parameters.WithIndex())
             {
-                Identation.AppendIndent(code.AppendLine(), indent)
+                Indentation.AppendIndent(code.AppendLine(), indent)
                     .Append(parameter.Name + ": ");
                 if (index < parameters.Count - 1)
                 {
@@ -705,13 +705,13 @@ namespace DorbeFen
             }
             code.Append(") {");
 
-            var bodyLevel = indent.IncremenentLevel();
+            var bodyLevel = indent.IncrementLevel();
             foreach (var (name, _) in properties)
             {
-                Identation.AppendIndent(code.AppendLine(), bodyLevel);
+                Indentation.AppendIndent(code.AppendLine(), bodyLevel);
                 code.Append($"{name} = {Strings.PascalCaseToCamelCase(name)};");
             }
-            Identation.AppendIndent(code.AppendLine(), indent).Append("}");
+            Indentation.AppendIndent(code.AppendLine(), indent).Append("}");
             return code.ToString();
         }
 

@@ -56,18 +56,18 @@ namespace DorbeFen
         /// PvaIn is read as a native VARIANT holding the typed character as a 16-bit value. It is
         /// read only for a typed-char command in the VSStd2K group.
         /// </summary>
-        public char? TypedChar => IsCharactedTyped ? (char)(ushort)Marshal.GetObjectForNativeVariant(PvaIn) : null;
+        public char? TypedChar => IsCharacterTyped ? (char)(ushort)Marshal.GetObjectForNativeVariant(PvaIn) : null;
         /// <summary>
         /// IsEnter and IsTab check only the command id and not the command group, unlike
-        /// IsCharactedTyped.
+        /// IsCharacterTyped.
         /// </summary>
         public bool IsEnter => CommandId == 3;
         public bool IsTab => CommandId == 4;
         public bool IsBacktick => TypedChar == '`';
-        public bool IsCharactedTyped => CommandGroupGuid == VSConstants.VSStd2K && CommandId == 1;
+        public bool IsCharacterTyped => CommandGroupGuid == VSConstants.VSStd2K && CommandId == 1;
         public bool TryGetTypedChar(out char result)
         {
-            if (IsCharactedTyped)
+            if (IsCharacterTyped)
             {
                 result = (char)(ushort)Marshal.GetObjectForNativeVariant(PvaIn);
                 return true;
@@ -102,9 +102,9 @@ namespace DorbeFen
     {
         #region Services
 
-        public static T GetGlobalSerive<T>(Type serviceType) => (T)Package.GetGlobalService(serviceType);
+        public static T GetGlobalService<T>(Type serviceType) => (T)Package.GetGlobalService(serviceType);
 
-        private static T GetComponentModelService<T>() where T : class => GetGlobalSerive<IComponentModel>(typeof(SComponentModel)).GetService<T>();
+        private static T GetComponentModelService<T>() where T : class => GetGlobalService<IComponentModel>(typeof(SComponentModel)).GetService<T>();
 
         public static ITextDifferencingService GetTextDifferencingService() => GetComponentModelService<ITextDifferencingSelectorService>().DefaultTextDifferencingService;
 
@@ -136,7 +136,7 @@ namespace DorbeFen
         public static string GetSolutionDirectoryOrEmpty()
         {
             ThreadHelper.ThrowIfNotOnUIThread(nameof(GetSolutionDirectoryOrEmpty));
-            var solution = GetGlobalSerive<IVsSolution>(typeof(SVsSolution));
+            var solution = GetGlobalService<IVsSolution>(typeof(SVsSolution));
             return ErrorHandler.Succeeded(solution.GetSolutionInfo(out string directory, out _, out _)) ? directory ?? "" : "";
         }
 
@@ -148,7 +148,7 @@ namespace DorbeFen
         {
             ThreadHelper.ThrowIfNotOnUIThread(nameof(RegisterSolutionOpenedHandler));
             SolutionEvents.OnAfterOpenSolution += handler;
-            var solution = GetGlobalSerive<IVsSolution>(typeof(SVsSolution));
+            var solution = GetGlobalService<IVsSolution>(typeof(SVsSolution));
             if (ErrorHandler.Succeeded(solution.GetProperty((int)__VSPROPID.VSPROPID_IsSolutionOpen, out object isOpen)) && isOpen is true)
             {
                 handler(null, new Microsoft.VisualStudio.Shell.Events.OpenSolutionEventArgs(false));
@@ -207,7 +207,7 @@ namespace DorbeFen
         public static IWpfTextView GetActiveWpfTextView()
         {
             ThreadHelper.ThrowIfNotOnUIThread(nameof(GetActiveWpfTextView));
-            var textManager = GetGlobalSerive<IVsTextManager>(typeof(SVsTextManager));
+            var textManager = GetGlobalService<IVsTextManager>(typeof(SVsTextManager));
             return ErrorHandler.Succeeded(textManager.GetActiveView(0, null, out IVsTextView vsTextView)) && vsTextView != null
                 ? GetEditorAdapters().GetWpfTextView(vsTextView)
                 : null;
@@ -265,7 +265,7 @@ namespace DorbeFen
         public static void FocusActiveTextEditor()
         {
             ThreadHelper.ThrowIfNotOnUIThread(nameof(FocusActiveTextEditor));
-            GetGlobalSerive<EnvDTE.DTE>(typeof(EnvDTE.DTE)).ActiveDocument?.Activate();
+            GetGlobalService<EnvDTE.DTE>(typeof(EnvDTE.DTE)).ActiveDocument?.Activate();
         }
 
         public static string GetActiveDocumentPath(EnvDTE.DTE dte) => dte.ActiveDocument?.FullName ?? "";
@@ -276,7 +276,7 @@ namespace DorbeFen
         public static async Task<string> RenameProjectFileAsync(string file, string newName)
         {
             await ThreadHelper.JoinableTaskFactory.SwitchToMainThreadAsync();
-            var item = GetGlobalSerive<EnvDTE.DTE>(typeof(EnvDTE.DTE)).Solution.FindProjectItem(file)
+            var item = GetGlobalService<EnvDTE.DTE>(typeof(EnvDTE.DTE)).Solution.FindProjectItem(file)
                        ?? throw new InvalidOperationException("The file " + file.Quoted() + " is in no project.");
             item.Name = newName;
             return item.FileNames[1];
@@ -501,7 +501,7 @@ namespace DorbeFen
         public static Workspace GetWorkspace() =>
             (Workspace)typeof(IComponentModel).GetMethod(nameof(IComponentModel.GetService))
                 .MakeGenericMethod(FindLoadedType("Microsoft.VisualStudio.LanguageServices.VisualStudioWorkspace"))
-                .Invoke(GetGlobalSerive<IComponentModel>(typeof(SComponentModel)), null);
+                .Invoke(GetGlobalService<IComponentModel>(typeof(SComponentModel)), null);
 
         /// <summary>
         /// The semantic model of the point's C# document, or of the C# generated for a Razor file;

@@ -16,7 +16,7 @@ namespace DorbeFen.ReviewPopup
             // DTE and the editor buffers must be read on the UI thread.
             ThreadHelper.ThrowIfNotOnUIThread(nameof(ToReviewSession));
 
-            var dte = VisualStudio.GetGlobalSerive<EnvDTE.DTE>(typeof(EnvDTE.DTE));
+            var dte = VisualStudio.GetGlobalService<EnvDTE.DTE>(typeof(EnvDTE.DTE));
             string solutionDirectory = VisualStudio.GetSolutionDirectoryOrEmpty();
             string activeDocument = VisualStudio.GetActiveDocumentPath(dte);
             ImmutableList<ReviewedFile> files = review.GetReviewedFiles(solutionDirectory);

@@ -32,7 +32,7 @@ namespace DorbeFen.ReviewPopup
                 Interval = TimeSpan.FromMilliseconds(150)
             };
             _timer.Tick += HandleTick;
-            _windowEvents = VisualStudio.GetGlobalSerive<DTE>(typeof(DTE)).Events.WindowEvents;
+            _windowEvents = VisualStudio.GetGlobalService<DTE>(typeof(DTE)).Events.WindowEvents;
             _windowEvents.WindowActivated += HandleWindowActivated;
             ReviewDiff.ReviewDiffInstanceChanged += ScheduleReviewRefresh;
             try
@@ -88,7 +88,7 @@ namespace DorbeFen.ReviewPopup
             var files = _refreshAllFiles
                 ? ReviewSessionFunctions.GetReviewedFiles(review, solutionDirectory)
                 : ReviewSessionFunctions.UpdateReviewedFiles(_session.Files, _changedBuffers, _review, review, solutionDirectory);
-            var activeFilePath = VisualStudio.GetActiveDocumentPath(VisualStudio.GetGlobalSerive<DTE>(typeof(DTE)));
+            var activeFilePath = VisualStudio.GetActiveDocumentPath(VisualStudio.GetGlobalService<DTE>(typeof(DTE)));
             // The activation flag is read and cleared before publishing, so one window activation
             // raises ActiveFileActivated at most once.
             var activeDocumentActivated = _activeDocumentActivated;

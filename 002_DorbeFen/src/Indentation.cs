@@ -24,7 +24,7 @@ namespace DorbeFen
         public static HorizontalIndent Level(int level) => new HorizontalIndent(level, "".PadLeft(SpacesInTab));
     }
 
-    public static class Identation
+    public static class Indentation
     {
         /// <summary>
         /// Appends the indent string once per level, e.g. level 2 with four spaces appends eight
@@ -42,7 +42,7 @@ namespace DorbeFen
         /// Returns a new value because the struct has no setters; the indent string carries over
         /// unchanged.
         /// </summary>
-        public static HorizontalIndent IncremenentLevel(this HorizontalIndent indent)
+        public static HorizontalIndent IncrementLevel(this HorizontalIndent indent)
         {
             return new HorizontalIndent(indent.IndentLevel + 1, indent.IndentString);
         }
