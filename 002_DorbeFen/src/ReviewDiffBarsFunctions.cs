@@ -21,7 +21,7 @@ namespace DorbeFen
     /// </summary>
     public static SnapshotSpan GetNewTextSpan(this ITrackingDiff diff, ITextSnapshot snapshot) =>
       diff is AddedTrackingDiff added ? added.AddedTextSpan.GetSpan(snapshot) :
-        diff.GetRemoval(snapshot).Value.Item1;
+        diff.GetRemoval(snapshot).Value.Span;
 
     // First diff shown at a line: a diff whose text or removal panel it contains.
     public static ITrackingDiff AtLine(this IEnumerable<ITrackingDiff> diffs, ITextSnapshotLine line) =>

@@ -53,7 +53,7 @@ public static class ReviewDiffFunctions {
     /// </summary>
     public static void GoToReviewFile(this IWpfTextView view, ReviewDiffDirection direction) {
         var outliningManagerService = VisualStudio.GetGlobalService<IComponentModel>(typeof(SComponentModel)).GetService<IOutliningManagerService>();
-        if ( !ReviewDiff.Instance.TryGetReviewFile(VisualStudio.get_FilePath(view.TextDataModel.DocumentBuffer), VisualStudio.GetSolutionDirectoryOrEmpty(), ReviewToolWindowSettings.GetViewMode(), direction, out var reviewFile) )
+        if ( !ReviewDiff.Instance.TryGetReviewFile(view.TextDataModel.DocumentBuffer.FilePath, VisualStudio.GetSolutionDirectoryOrEmpty(), ReviewToolWindowSettings.GetViewMode(), direction, out var reviewFile) )
             return;
 
         var reviewView = VisualStudio.OpenWpfTextViewInEditor(reviewFile);
@@ -87,7 +87,7 @@ public static class ReviewDiffFunctions {
 
     public static bool TryGetReviewFile(this ReviewDiff review, string? currentFile, string solutionDirectory, ReviewPopup.ReviewViewMode viewMode, ReviewDiffDirection direction, out string result) {
         var files = review.TrackingDiffsByBuffer
-            .Select(fileDiffs => VisualStudio.get_FilePath(fileDiffs.Key))
+            .Select(fileDiffs => fileDiffs.Key.FilePath)
             .Concat(review.FileDiffs.Select(diff => diff.GetFullPath(solutionDirectory)))
             .Distinct(StringComparer.OrdinalIgnoreCase)
             .ToImmutableList();
@@ -284,7 +284,7 @@ public static class ReviewDiffFunctions {
                 edit.Apply();
             }
 
-            VisualStudio.SaveOpenedDocument(VisualStudio.get_FilePath(fileDiffs.Key));
+            VisualStudio.SaveOpenedDocument(fileDiffs.Key.FilePath);
         }
 
         ReviewDiff.RemoveInstanceDiffs(undoneDiffs);
@@ -293,7 +293,7 @@ public static class ReviewDiffFunctions {
     }
 
     private static string ToLogProperties(this ImmutableList<ITrackingDiff> diffs)
-        => $"diffs={diffs.Count}, files={diffs.Select(diff => VisualStudio.get_FilePath(diff.GetTextBuffer()).GetFileName().Quoted()).Distinct().JoinBy(", ")}";
+        => $"diffs={diffs.Count}, files={diffs.Select(diff => diff.GetTextBuffer().FilePath.GetFileName().Quoted()).Distinct().JoinBy(", ")}";
 
     public static void Undo(this ITrackingDiff diff, ITextEdit edit) {
         switch ( diff ) {
@@ -537,27 +537,27 @@ public static class ReviewDiffFunctions {
 
     public static IEnumerable<FileTextDiff> GetReviewDiffs(this JsonNode json) => json.Select("diffs", GetFileTextDiff);
 
-    public static FileTextDiff GetFileTextDiff(this JsonNode node) => new(node.get_file(), node.GetTextDiff());
+    public static FileTextDiff GetFileTextDiff(this JsonNode node) => new(node.GetFile(), node.GetTextDiff());
 
     public static ITextDiff GetTextDiff(this JsonNode node) {
-        var type = node.get_type();
+        var type = node.GetDiffType();
         return type switch {
-            "added" => new AddedTextDiff(node.get_span()),
-            "changed" => new ChangedTextDiff(node.get_span(), node.get_removed_text()),
-            "removed" => new RemovedTextDiff(node.get_position(), node.get_removed_text()),
+            "added" => new AddedTextDiff(node.GetSpan()),
+            "changed" => new ChangedTextDiff(node.GetSpan(), node.GetRemovedText()),
+            "removed" => new RemovedTextDiff(node.GetPosition(), node.GetRemovedText()),
             _ => throw new NotImplementedException(type),
         };
     }
 
-    private static string get_type(this JsonNode node) => node.GetNodeValue<string>("type");
+    private static string GetDiffType(this JsonNode node) => node.GetNodeValue<string>("type");
 
-    private static string get_file(this JsonNode node) => node.GetNodeValue<string>("file");
+    private static string GetFile(this JsonNode node) => node.GetNodeValue<string>("file");
 
-    private static Span get_span(this JsonNode node) => new(node.GetNodeValue<int>("start"), node.GetNodeValue<int>("length"));
+    private static Span GetSpan(this JsonNode node) => new(node.GetNodeValue<int>("start"), node.GetNodeValue<int>("length"));
 
-    private static int get_position(this JsonNode node) => node.GetNodeValue<int>("position");
+    private static int GetPosition(this JsonNode node) => node.GetNodeValue<int>("position");
 
-    private static string get_removed_text(this JsonNode node) => node.GetNodeValue<string>("removed_text");
+    private static string GetRemovedText(this JsonNode node) => node.GetNodeValue<string>("removed_text");
 
     public static string GetSolutionFile(this ITrackingDiff diff, string solutionDirectory) => PathFunctions.GetForwardSlashPathRelativeTo(diff.File, solutionDirectory);
 
@@ -577,7 +577,7 @@ public static class ReviewDiffFunctions {
     }
 
     public static ReviewDiff TrackFile(this ReviewDiff review, ITextBuffer buffer, string solutionDirectory) {
-        var file = VisualStudio.get_FilePath(buffer);
+        var file = buffer.FilePath;
         var textDiffs = review.FileDiffs.Where(diff => PathFunctions.PathEquals(diff.GetFullPath(solutionDirectory), file)).Select(diff => diff.Diff).ToImmutableList();
         if ( textDiffs.IsEmpty )
             return review;
@@ -603,7 +603,7 @@ public static class ReviewDiffFunctions {
         if ( changes.IsEmpty )
             return review;
 
-        LoggerFunctions.Log($"Untracking the diffs of the closed file. file={VisualStudio.get_FilePath(buffer).Quoted()}, diffs={changes.Count}");
+        LoggerFunctions.Log($"Untracking the diffs of the closed file. file={buffer.FilePath.Quoted()}, diffs={changes.Count}");
         return new ReviewDiff(
             review.TrackingDiffs.RemoveRange(changes),
             review.FileDiffs.AddRange(changes.Select(diff => diff.ToFileTextDiff(solutionDirectory)))
