@@ -92,7 +92,7 @@ namespace DorbeFen
             Logger.Instance.WithDestination(new OutputPaneDestination(PackageGuid, "CalsaLia"));
             this.HandleOptionChanged(options);
             options.OptionsApplied += changed => this.HandleOptionChanged(changed);
-            TextShortcutConfig.Instance = new(VisualStudio.GetUserSetting("CalsaLia", "TextShortcuts").ParseTextShortcuts().ToImmutableDictionary());
+            TextShortcutConfig.Instance = new(VisualStudio.GetUserSetting(TextShortcutSettings.CollectionPath, TextShortcutSettings.PropertyName).ParseTextShortcuts().ToImmutableDictionary());
             AutoUpdateFunctions.ListenForCloseAllRequests();
 
             OleMenuCommandService commandService = await GetServiceAsync(typeof(IMenuCommandService)) as OleMenuCommandService;
@@ -100,10 +100,10 @@ namespace DorbeFen
             // mismatch leaves the menu item without a handler.
             void AddCommand(int commandId, Action execute) => VisualStudio.AddMenuCommand(commandService, commandId, execute, CommandSet);
 
-            AddCommand(0x0015, () => GoToRazorCssFunctions.ExecuteGoToRazorCssFileCommand(this));
-            AddCommand(0x0010, () => DorbeFenPackageFunctions.GoToImportsFile(this));
-            AddCommand(0x0012, () => DorbeFenPackageFunctions.ToggleZenMode(this, options));
-            AddCommand(0x0016, () => GoToFunctionFileFunctions.ExecuteGoToFunctionFileCommand(this));
+            AddCommand(PackageIds.GoToRazorCss, () => GoToRazorCssFunctions.ExecuteGoToRazorCssFileCommand(this));
+            AddCommand(PackageIds.GoToImportsFile, () => DorbeFenPackageFunctions.GoToImportsFile(this));
+            AddCommand(PackageIds.ToggleZenMode, () => DorbeFenPackageFunctions.ToggleZenMode(this, options));
+            AddCommand(PackageIds.GoToFunctionFile, () => GoToFunctionFileFunctions.ExecuteGoToFunctionFileCommand(this));
             AddCommand(PackageIds.TextShortcutToolWindow, () =>
             {
                 IVsWindowFrame frame = FindToolWindow(typeof(TextShortcutToolWindow), 0, true)?.Frame as IVsWindowFrame;
@@ -116,7 +116,7 @@ namespace DorbeFen
             // DisposalToken cancels an update check that is still running when the package is
             // disposed.
             AddCommand(PackageIds.CheckForUpdates, () => AutoUpdateFunctions.CheckForUpdates(DisposalToken));
-            AddCommand(0x0013, () => ReloadCurrentProjectFunctions.ExecuteReloadCurrentProjectCommand(this));
+            AddCommand(PackageIds.ReloadCurrentProject, () => ReloadCurrentProjectFunctions.ExecuteReloadCurrentProjectCommand(this));
             AddCommand(PackageIds.ShowReviewToolWindow, () => ReviewToolWindowFunctions.ShowReviewToolWindow(this));
             AddCommand(PackageIds.UndoDiffsInCaretRange, () =>
             {

@@ -396,7 +396,7 @@ public static class ReviewDiffFunctions {
                     Foreground = defaultTextProperties.ForegroundBrush,
                     LineHeight = wpfView.LineHeight,
                     LineStackingStrategy = LineStackingStrategy.BlockLineHeight,
-                    Opacity = 0.5,
+                    Opacity = ReviewDiffBrushes.RemovedTextOpacity,
                     Margin = new Thickness(wpfView.FormattedLineSource.BaseIndentation, 0, 0, 0),
                 };
                 removedTextView.Inlines.AddRange(text.ToRuns(classifications, getForeground));

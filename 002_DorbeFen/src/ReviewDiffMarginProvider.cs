@@ -9,7 +9,7 @@ namespace DorbeFen
   /// Provides the review diff margin of the vertical scrollbar.
   /// </summary>
   [Export(typeof(IWpfTextViewMarginProvider))]
-  [Name("CalsaLia.TrackingDiff.Overview")]
+  [Name(ReviewDiffMargin.MarginName)]
   [MarginContainer(PredefinedMarginNames.VerticalScrollBar)]
   [Order(Before = PredefinedMarginNames.OverviewChangeTracking)]
   [ContentType("text")]

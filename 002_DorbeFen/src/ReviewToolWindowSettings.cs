@@ -30,7 +30,7 @@ public static class ReviewToolWindowSettings
         // give 12.
         return int.TryParse(VisualStudio.GetUserSetting(Collection, FontSizeName), NumberStyles.Integer, CultureInfo.InvariantCulture, out int value)
             ? value
-            : 12;
+            : ReviewPopupViewModel.DefaultFontSize;
     }
 
     public static void SaveFontSize(int value)

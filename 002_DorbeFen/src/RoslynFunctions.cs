@@ -1003,19 +1003,19 @@ namespace DorbeFen
         {
             // Indent levels assume four spaces per level and round down, so an indent of 6 gives
             // level 1. A tab counts as a single character.
-            return snapshot.GetLineFromPosition(token.SpanStart).GetIndentLength() / 4;
+            return snapshot.GetLineFromPosition(token.SpanStart).GetIndentLength() / HorizontalIndent.SpacesInTab;
         }
 
         public static int GetIndentLevel(this SyntaxToken token, SourceText text)
         {
-            return text.Lines.GetLineFromPosition(token.SpanStart).GetIndentLength() / 4;
+            return text.Lines.GetLineFromPosition(token.SpanStart).GetIndentLength() / HorizontalIndent.SpacesInTab;
         }
 
         public static int GetIndentLevel(this SnapshotPoint point)
         {
             // This uses the column of the point itself, not the whitespace prefix of the line; a
             // point at column 10 gives level 2.
-            return point.GetPositionWithinLine() / 4;
+            return point.GetPositionWithinLine() / HorizontalIndent.SpacesInTab;
         }
 
         public static HorizontalIndent GetIndent(this SnapshotPoint point)
@@ -1035,7 +1035,7 @@ namespace DorbeFen
 
         public static HorizontalIndent GetLineIndent(this SnapshotPoint point)
         {
-            return HorizontalIndent.Level(point.GetContainingLine().GetIndentLength() / 4);
+            return HorizontalIndent.Level(point.GetContainingLine().GetIndentLength() / HorizontalIndent.SpacesInTab);
         }
 
         public static string GetNextIndentString(this int indent)
@@ -1046,7 +1046,7 @@ namespace DorbeFen
         public static string GetIndentString(this int indent)
         {
             // Produces four spaces per level, so level 3 gives 12 spaces. A negative level throws.
-            return new string(' ', indent * 4);
+            return new string(' ', indent * HorizontalIndent.SpacesInTab);
         }
 
         public static bool ShouldAppendSemicolon(this StatementSyntax statement)

@@ -55,14 +55,14 @@ namespace DorbeFen
                     (input, editor) => options.DisableIntellisensePopupWhenTyping
                         ? TextEditorCommandFunctions.ExecuteDismissIntellisensePopup(input, editor)
                         : TextEditorCommandResult.Continue))
-                    .RegisterCommand(265, TextEditorCommandFunctions.ExecuteConvertToExpressionBody))
-                .RegisterCommand(266, TextEditorCommandFunctions.ExecuteGoToClosingCharacter)
-                .RegisterCommand(267, TextEditorCommandFunctions.ExecuteGoToOpeningCharacter)
-                .RegisterCommand(268, TextEditorCommandFunctions.ExecuteAutoCompleteUnclosedBracket)
-                .RegisterCommand(269, TextEditorCommandFunctions.ExecuteMarkBinarySerializable)
-                .RegisterCommand(270, InsertClassIntoRazorCssFileFunctions.ExecuteInsertClassIntoRazorCssFile)
-                .RegisterCommand(271, InsertRazorFileTemplateFunctions.ExecuteInsertRazorFileTemplate)
-                .RegisterCommand(273, FillOutSwitchFunctions.ExecuteFillOutSwitch);
+                    .RegisterCommand(PackageIds.ConvertToExpressionBody, TextEditorCommandFunctions.ExecuteConvertToExpressionBody))
+                .RegisterCommand(PackageIds.GoToClosingCharacter, TextEditorCommandFunctions.ExecuteGoToClosingCharacter)
+                .RegisterCommand(PackageIds.GoToOpeningCharacter, TextEditorCommandFunctions.ExecuteGoToOpeningCharacter)
+                .RegisterCommand(PackageIds.AutoCompleteUnclosedBracket, TextEditorCommandFunctions.ExecuteAutoCompleteUnclosedBracket)
+                .RegisterCommand(PackageIds.MarkBinarySerializable, TextEditorCommandFunctions.ExecuteMarkBinarySerializable)
+                .RegisterCommand(PackageIds.InsertClassIntoRazorCssFile, InsertClassIntoRazorCssFileFunctions.ExecuteInsertClassIntoRazorCssFile)
+                .RegisterCommand(PackageIds.InsertRazorFileTemplate, InsertRazorFileTemplateFunctions.ExecuteInsertRazorFileTemplate)
+                .RegisterCommand(PackageIds.FillOutSwitch, FillOutSwitchFunctions.ExecuteFillOutSwitch);
         }
     }
 

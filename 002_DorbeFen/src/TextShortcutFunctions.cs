@@ -7,7 +7,7 @@ public static class TextShortcutFunctions {
         TextShortcutConfig config = new(textShortcuts.ParseTextShortcuts().ToImmutableDictionary());
         // The raw text is saved, not the parsed dictionary, so entries that fail to parse stay in
         // the setting for later editing.
-        VisualStudio.SaveUserSetting("CalsaLia", "TextShortcuts", textShortcuts);
+        VisualStudio.SaveUserSetting(TextShortcutSettings.CollectionPath, TextShortcutSettings.PropertyName, textShortcuts);
         TextShortcutConfig.Instance = config;
     }
 

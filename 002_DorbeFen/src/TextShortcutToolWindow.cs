@@ -21,7 +21,7 @@ public class TextShortcutToolWindow : ToolWindowPane
                           HorizontalScrollBarVisibility = ScrollBarVisibility.Auto,
                           FontFamily = new FontFamily("Consolas"),
                           FontSize = 14,
-                          Text = TextShortcutFunctions.SortTextShortcuts(VisualStudio.GetUserSetting("CalsaLia", "TextShortcuts"))
+                          Text = TextShortcutFunctions.SortTextShortcuts(VisualStudio.GetUserSetting(TextShortcutSettings.CollectionPath, TextShortcutSettings.PropertyName))
                       };
         // Every edit is saved immediately, with no debounce.
         textBox.TextChanged += (sender, args) => TextShortcutFunctions.SaveTextShortcuts(textBox.Text);
@@ -39,7 +39,7 @@ public class TextShortcutToolWindow : ToolWindowPane
 
     private void HandleSettingsImported(object sender, EventArgs args)
     {
-        ((TextBox)Content).Text = TextShortcutFunctions.SortTextShortcuts(VisualStudio.GetUserSetting("CalsaLia", "TextShortcuts"));
+        ((TextBox)Content).Text = TextShortcutFunctions.SortTextShortcuts(VisualStudio.GetUserSetting(TextShortcutSettings.CollectionPath, TextShortcutSettings.PropertyName));
     }
 
     protected override void Dispose(bool disposing)

@@ -61,10 +61,10 @@ namespace DorbeFen
         /// IsEnter and IsTab check only the command id and not the command group, unlike
         /// IsCharacterTyped.
         /// </summary>
-        public bool IsEnter => CommandId == 3;
-        public bool IsTab => CommandId == 4;
+        public bool IsEnter => CommandId == (uint)VSConstants.VSStd2KCmdID.RETURN;
+        public bool IsTab => CommandId == (uint)VSConstants.VSStd2KCmdID.TAB;
         public bool IsBacktick => TypedChar == '`';
-        public bool IsCharacterTyped => CommandGroupGuid == VSConstants.VSStd2K && CommandId == 1;
+        public bool IsCharacterTyped => CommandGroupGuid == VSConstants.VSStd2K && CommandId == (uint)VSConstants.VSStd2KCmdID.TYPECHAR;
         public bool TryGetTypedChar(out char result)
         {
             if (IsCharacterTyped)

@@ -105,8 +105,8 @@ namespace DorbeFen.ReviewPopup
             {
                 Key.Down => model.MoveSelection(1),
                 Key.Up => model.MoveSelection(-1),
-                Key.PageDown => model.MoveSelection(15),
-                Key.PageUp => model.MoveSelection(-15),
+                Key.PageDown => model.MoveSelection(ReviewPopupViewModel.PageSize),
+                Key.PageUp => model.MoveSelection(-ReviewPopupViewModel.PageSize),
                 Key.Right => model.ExpandSelectedFolder(),
                 Key.Left => model.CollapseSelectedFolder(),
                 Key.Return => model.ActivateSelected(),
