@@ -103,8 +103,8 @@ if ($ReopenFile -and (Test-Path -LiteralPath $ReopenFile)) {
                         return;
                     }
                     if (AutoUpdate.IsManualCheckRequested) { AutoUpdate.ShowBar("Checking for CalsaLia updates..."); }
-                    // The manifest file and the download are read off the UI thread. Line 104
-                    // switches back before touching AutoUpdate state.
+                    // The manifest file and the download are read off the UI thread. The switch
+                    // after the download goes back before touching AutoUpdate state.
                     await TaskScheduler.Default;
                     var installed = GetInstalledExtensionVersion();
                     var latest = await GetLatestReleaseAsync(cancellationToken);

@@ -16,7 +16,6 @@ using System.Windows.Media;
 
 using System.ComponentModel.Design;
 
-using CSharpLogger;
 using Microsoft.VisualStudio.Text;
 
 using System.Collections.Immutable;
@@ -60,13 +59,10 @@ namespace DorbeFen
 
         public static readonly Guid CommandSet = new Guid("d5616c72-e1e4-43ec-80ad-2295bce3ec4d");
 
-        private static ResourceDictionary _collapsedTabPanelStyle;
         /// <summary>
-        /// Loaded once during static initialization; the null-coalescing assignment runs only at
-        /// that point, not on each read.
+        /// Loaded once during static initialization, not on each read.
         /// </summary>
-        public static ResourceDictionary CollapsedTabPanelStyle = 
-            _collapsedTabPanelStyle ?? (_collapsedTabPanelStyle = Wpf.GetWpfResourceDictionary("CollapsedTabPanelStyle.xaml"));
+        public static ResourceDictionary CollapsedTabPanelStyle = Wpf.GetWpfResourceDictionary("CollapsedTabPanelStyle.xaml");
 
         private CancellationTokenSource _agenticPipeCancellation;
         private MainWindowLayoutMonitor _layoutMonitor;

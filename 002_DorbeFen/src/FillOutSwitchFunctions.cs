@@ -247,14 +247,12 @@ namespace DorbeFen
 
         private static string GetSwitchExpressionArm(this ISymbol symbol, SemanticModel semanticModel, int position)
         {
-            string caseLabel = symbol switch
+            return symbol switch
             {
                 IFieldSymbol field => field.ToMinimalDisplayString(semanticModel, position) + " => ,",
                 INamedTypeSymbol type => type.ToMinimalDisplayString(semanticModel, position) + " " + type.Name.GetPatternVariableName() + " => ,",
                 _ => throw new InvalidOperationException($"Unexpected switch case symbol {symbol}"),
             };
-
-            return caseLabel;
         }
 
         private static string GetSwitchStatementCase(

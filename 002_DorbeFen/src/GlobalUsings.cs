@@ -10,12 +10,3 @@ global using CSharpLogger.Common;
 global using Microsoft.VisualStudio;
 global using Microsoft.VisualStudio.Shell;
 global using Microsoft.VisualStudio.Shell.Interop;
-
-namespace DorbeFen;
-
-/// <summary>
-/// Holds no members; the file exists only to carry namespace-wide declarations.
-/// </summary>
-internal class GlobalUsings
-{
-}

@@ -30,8 +30,7 @@ internal class NamedParameterClassifierProvider : IClassifierProvider {
     public IClassifier? GetClassifier(ITextBuffer textBuffer) {
         // One classifier is kept per text buffer, so its cached syntax root and pending span are
         // shared by every caller on that buffer.
-        var classifier = textBuffer.Properties.GetOrCreateSingletonProperty(() => CreateNamedParameterClassifier());
-        return classifier;
+        return textBuffer.Properties.GetOrCreateSingletonProperty(() => CreateNamedParameterClassifier());
     }
 
     public NamedParameterClassifier CreateNamedParameterClassifier() {
@@ -115,8 +114,7 @@ public class NamedParameterClassifier : IClassifier {
     private IEnumerable<ClassifiedSpan> GetCachedClassifications(in SnapshotSpan span) {
         // The cached root belongs to _classifiedSnapshot, so spans are read against that snapshot
         // and then mapped onto the requested one.
-        var snapshotClassifiedSpans = _syntaxRoot?.GetEditorClassifications(_classifiedSnapshot!, span) ?? [];
-        return snapshotClassifiedSpans;
+        return _syntaxRoot?.GetEditorClassifications(_classifiedSnapshot!, span) ?? [];
     }
 
     private async Task UpdateClassificationAsync() {

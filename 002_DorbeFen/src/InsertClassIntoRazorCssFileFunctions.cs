@@ -193,8 +193,7 @@ namespace DorbeFen {
 					// New rules go before the first @media block and its leading comments, so they
 					// are not placed after media queries.
 					if (lineText.TrimStart().StartsWith("@media")) {
-						int blockStartIndex = GetCommentBlockStartIndex(currentLineIndex);
-						return blockStartIndex;
+						return GetCommentBlockStartIndex(currentLineIndex);
 					}
 				}
 				// Remove empty last lines

@@ -104,9 +104,9 @@ namespace DorbeFen
       {
         // The mouse Y is relative to the element. Adding ViewportTop turns it into the text-layout
         // coordinate the lookup expects.
-        var diff = view.TextViewLines?.GetTextViewLineContainingYCoordinate(
+        var line = view.TextViewLines?.GetTextViewLineContainingYCoordinate(
           eventArgs.GetPosition(view.VisualElement).Y + view.ViewportTop);
-        HoveredDiffChanged(diff != null ? view.GetReviewDiffs().AtLine(diff.Start.GetContainingLine()) : null);
+        HoveredDiffChanged(line != null ? view.GetReviewDiffs().AtLine(line.Start.GetContainingLine()) : null);
       };
       view.VisualElement.MouseLeave += (_, _) => HoveredDiffChanged(null);
 

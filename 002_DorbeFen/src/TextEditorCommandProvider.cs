@@ -106,8 +106,6 @@ namespace DorbeFen
             using var _1 = new LogTaskPerformance(nameof(TextEditorCommandHandler) + "." + nameof(Exec) + " (inclusive)");
             // Because this method is also inclusive of downstream performance statistics, all nested methods get their own log.
             int hResult;
-            // The ID forwarded downstream is always the one received.
-            var commandResult = nCmdID;
             ThreadHelper.ThrowIfNotOnUIThread();
             var inAutomationFunction = false;
             {
@@ -127,7 +125,7 @@ namespace DorbeFen
             }
             {
                 using var _2 = new LogTaskPerformance(nameof(TextEditorCommandHandler) + ".Next." + nameof(Exec) + " (VS/other extensions)");
-                hResult = _nextCommandHandler.Exec(ref pguidCmdGroup, commandResult, nCmdexecopt, pvaIn, pvaOut);
+                hResult = _nextCommandHandler.Exec(ref pguidCmdGroup, nCmdID, nCmdexecopt, pvaIn, pvaOut);
             }
             return hResult;
         }
